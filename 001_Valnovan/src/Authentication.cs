@@ -10,11 +10,12 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
 using Microsoft.Win32;
-using ValnovanUtil;
-using ValnovanUtil.Serialization;
-using ValnovanUtil.Serialization.Registry;
-using EpicUtil;
-using EpicUtil.Gui;
+using static ValnovanUtil;
+using static ValnovanUtil.Serialization;
+using static ValnovanUtil.Serialization.Registry;
+using OnDeserializedAttribute = System.Runtime.Serialization.OnDeserializedAttribute;
+using EpicUtil = ValnovanUtil;
+using static ValnovanUtil.Gui;
 
 
 
@@ -1668,7 +1669,7 @@ namespace Valnovan
 
                 try
                 {
-                    this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                    this.CheckUpdateServerTime(NoTimeoutOverride);
                     this.GetServiceTime();
                     success = true;
                 }
@@ -1691,7 +1692,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var time = this.CallValnovanEndpoint<ResultTime>(Valnovan.Authentication.EndpointPath_Ping, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, null, false);
 
                 if (time != null)
@@ -1713,7 +1714,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var time = this.CallValnovanEndpoint<ResultTime>(Valnovan.Authentication.EndpointPath_Ping, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, null, false);
 
                 if (time != null)
@@ -1737,7 +1738,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
 
                 if (this.CallValnovanEndpoint<ResultTime>(Valnovan.Authentication.EndpointPath_Check, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, null, true) != null)
                 {
@@ -1762,11 +1763,11 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
 
                 try
                 {
-                    using (var response = this.CallValnovanEndpoint(Valnovan.Authentication.EndpointPath_Logo, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, null, true, this.NoTimeoutOverride, out success, out responseStream))
+                    using (var response = this.CallValnovanEndpoint(Valnovan.Authentication.EndpointPath_Logo, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, null, true, NoTimeoutOverride, out success, out responseStream))
                     {
                         if (response != null)
                         {
@@ -1808,7 +1809,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 logo = this.GetLogo();
 
                 if (logo != null)
@@ -1842,7 +1843,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var parameters = new Dictionary<string, string>();
 
                 parameters["username"] = username;
@@ -1867,7 +1868,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var parameters = new Dictionary<string, string>();
 
                 if (enrollmentValidityPeriod != TimeSpan.Zero)
@@ -1902,14 +1903,14 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var parameters = new Dictionary<string, string>();
                 parameters["user_id"] = userID;
                 parameters["activation_code"] = activationUrl.ToString();
                 string statusName = this.CallValnovanEndpoint<string>(Valnovan.Authentication.EndpointPath_EnrollStatus, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Post, parameters, true);
                 var parsedEnrollmentStatus = EnrollmentStatus.Unrecognized;
 
-                ValnovanUtil.DoNothrow(() => { parsedEnrollmentStatus = (EnrollmentStatus)Enum.Parse(typeof(EnrollmentStatus), statusName, true); });
+                ValnovanUtil.DoNothrow(() => { parsedEnrollmentStatus = JsonEnumSerializer.GetEnumFromString(statusName, EnrollmentStatus.Unrecognized); });
                 
                 return (parsedEnrollmentStatus);
             }
@@ -1990,7 +1991,7 @@ namespace Valnovan
                     throw new ArgumentException("User identity is empty - identity field is null/whitespace", "userIdentity");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var parameters = new Dictionary<string, string>();
 
                 if (userIdentity.idType == UserIdentity.IdentityType.Username)
@@ -2104,7 +2105,7 @@ namespace Valnovan
                     throw new InvalidOperationException("Object not initialized");
                 }
 
-                this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                this.CheckUpdateServerTime(NoTimeoutOverride);
                 var parameters = new Dictionary<string, string>();
                 parameters["txid"] = transactionId;
                 var result = this.CallValnovanEndpoint<ResultAuthStatus>(Valnovan.Authentication.EndpointPath_AuthStatus, ClientBase<Authentication.Configuration>.ValnovanWebMethod.Get, parameters, true);
@@ -2306,7 +2307,7 @@ namespace Valnovan
 
                 if (this.configuration != null)
                 {
-                    this.CheckUpdateServerTime(this.NoTimeoutOverride);
+                    this.CheckUpdateServerTime(NoTimeoutOverride);
                 }
 
                 var stringIp = this.GetSourceIpString(sourceIP);
@@ -2341,7 +2342,7 @@ namespace Valnovan
                     else
                     {
                         Logger.globalLogger.WriteLine("Automatic IP not yet determined, obtaining...", LogLevel.Warning);
-                        CheckUpdateServerTime(this.NoTimeoutOverride);
+                        CheckUpdateServerTime(NoTimeoutOverride);
 
                         if (this.clientIpAddress != null)
                         {

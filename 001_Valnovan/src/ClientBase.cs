@@ -175,7 +175,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
     // The default raw type of the ValnovanResult response type is generic, and the HttpWebResponseStream from the request
     // is still live and must be kept live during the parsing, so this is a nongeneric version of the parser that takes a raw serializer and
     // response stream
-    protected void ThrowErrorResponse(HttpWebResponse errorResponse, string endpointPath, System.Exception secondBestException) {
+    protected void ThrowErrorResponse(HttpWebResponse errorResponse, string endpointPath, System.Exception secondBestException = null) {
         // needed for the URI to include as part of the exception
         Uri endpointUri = new Uri(String.Format("https://{0}{1}", configuration.host, endpointPath));
         ValnovanMethodFailedException translatedDelegateException = TranslateResponseToValnovanException(errorResponse.GetResponseStream(), endpointUri, false); // alreadyUnicode = false
@@ -747,7 +747,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
             }
         }
 
-        if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.AsIs) {
+        if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.UsernameOnly) {
             valnovanUsername = specifiedUsername;
         } else if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.SAM) {
             if (valnovanDomain != null && valnovanDomain.Length > 0) {

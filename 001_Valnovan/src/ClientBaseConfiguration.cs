@@ -6,7 +6,8 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
-using ValnovanUtil.Serialization.Registry;
+using static ValnovanUtil.Serialization.Registry;
+using Registry = ValnovanUtil.Serialization.Registry;
 
 namespace Valnovan
 {

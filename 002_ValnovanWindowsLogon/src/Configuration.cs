@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using Util = ValnovanUtil;
 
 
 namespace Valnovan.WindowsLogon
@@ -24,33 +25,33 @@ namespace Valnovan.WindowsLogon
   {
     #region ClientBaseConfiguration properties
     /// <summary>
-    /// The value of the "Host" named registry value for <see cref="apiHostname"/>.
+    /// The value of the "Host" named registry value for <see cref="host"/>.
     /// </summary>
     [Util.Serialization.Registry.DataMemberString(ValueName = "Host")]
-    public override string apiHostname
+    public override string host
     {
-      get { return base.apiHostname; }
-      set { base.apiHostname = value; }
+      get { return base.host; }
+      set { base.host = value; }
     }
 
     /// <summary>
-    /// The value of the "SKey" named registry value for <see cref="integrationSecret"/>.
+    /// The value of the "SKey" named registry value for <see cref="sKey"/>.
     /// </summary>
     [Util.Serialization.Registry.DataMemberString(ValueName = "SKey")]
-    public override string integrationSecret
+    public override string sKey
     {
-      get { return base.integrationSecret; }
-      set { base.integrationSecret = value; }
+      get { return base.sKey; }
+      set { base.sKey = value; }
     }
 
     /// <summary>
-    /// The value of the "IKey" named registry value for <see cref="integrationId"/>.
+    /// The value of the "IKey" named registry value for <see cref="iKey"/>.
     /// </summary>
     [Util.Serialization.Registry.DataMemberString(ValueName = "IKey")]
-    public override string integrationId
+    public override string iKey
     {
-      get { return base.integrationId; }
-      set { base.integrationId = value; }
+      get { return base.iKey; }
+      set { base.iKey = value; }
     }
 
     /// <summary>
@@ -202,13 +203,13 @@ namespace Valnovan.WindowsLogon
 
       var config = new Configuration();
       config.agentString = "Agent";
-      config.apiHostname = "Api";
+      config.host = "Api";
       config.customEnrollmentPortalUrl = new Uri("http://portalUrl");
       config.customHelpTooltip = "helpToolip";
       config.customHelpUrl = new Uri("http://helpUrl");
       config.errorPostfix = "errorPostfix";
-      config.integrationId = "ikey";
-      config.integrationSecret = "skey";
+      config.iKey = "ikey";
+      config.sKey = "skey";
 
       Util.Serialization.Registry.SerializeObject(config, serRoot);
       Util.Serialization.Registry.DeserializeObject<Configuration>(serRoot);

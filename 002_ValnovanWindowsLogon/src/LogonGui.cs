@@ -6,16 +6,17 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 
-using Valnovan.Authentication;
+using static Valnovan.Authentication;
 
-using Util.Logger;
-using Util;
-using Util.Serialization.Registry;
-using Util.COM;
+using static ValnovanUtil.Logger;
+using static ValnovanUtil;
+using Util = ValnovanUtil;
+using SerializationExtensions = ValnovanUtil.Serialization.Registry;
+using static ValnovanUtil.COM;
 
 using Valnovan.WindowsLogon;
 
-using VersionExtensions = Util.VersionExtensions;
+using VersionExtensions = ValnovanUtil.VersionExtensions;
 
 namespace Valnovan.WindowsLogon
 {
@@ -106,7 +107,7 @@ namespace Valnovan.WindowsLogon
         SerializationExtensions.DeserializeObjectNoThrow<Configuration>(Key_GroupPolicyConfig, out config, config, SerializationExtensions.loggerErrorHandler);
 
         // populate default values
-        config.agentString = Authentication.ClientBaseConfiguration.CreateAgentStringProductVersion("ValnovanCredProv");
+        config.agentString = ClientBaseConfiguration.CreateAgentStringProductVersion("ValnovanCredProv");
         config.permitRememberAuthentication = false; // GUI policy not applicable to Login
         config.showNeedHelp = false;
         config.permitEnrollment = false;
@@ -117,7 +118,7 @@ namespace Valnovan.WindowsLogon
           Logger.globalLogger.enableLogging = true;
         }
 
-        ShowResult showResult;
+        Gui.ShowResult showResult;
 
         if (config.enableNetworkLogging)
         {

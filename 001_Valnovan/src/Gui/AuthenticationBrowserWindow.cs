@@ -12,6 +12,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Valnovan;
+using ValnovanUniversal;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -195,7 +196,7 @@ namespace Valnovan.Gui
             };
 
 
-            ImageSource imageSource = (IconToImageSource(ValnovanClient.Resources.ValnovanWindowIcon));
+            ImageSource imageSource = (IconToImageSource(Valnovan.Resources.ValnovanWindowIcon));
 
             _browserMainWindow = new Window
             {
@@ -301,7 +302,7 @@ namespace Valnovan.Gui
             appendToUserAgent["ValnovanUserFormat"] = _configuration.valnovanUserNameFormat.ToString();
             string customAgentString = ValnovanApi.FormatUserAgent(customizeUserAgentApp, appendToUserAgent);
 
-            var proxy = ValnovanApi.GetWinhttpProxy();
+            var proxy = ValnovanUtil.Net.GetWinhttpProxy();
 
             ValnovanUtil.Logger.globalLogger.WriteLine("GetValnovanClient builder params.  CustomizeUserAgentApp: " + customizeUserAgentApp +
                                                   " \nAppendToUserAgent_FailOpen: " +

@@ -1,6 +1,6 @@
-using EpicUtil;
-using EpicUtil.Gui;
-using ValnovanUtil;
+using EpicUtil = ValnovanUtil;
+using static ValnovanUtil.Gui;
+using static ValnovanUtil;
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -9,7 +9,7 @@ using System.Resources;
 using System.Threading;
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
-using Authentication;
+using static Valnovan.Authentication;
 
 using System.ComponentModel;
 

@@ -23,10 +23,10 @@ using System.IO;
 
 using Microsoft.Win32;
 using Valnovan;
-using ValnovanUtil;
-using ValnovanUtil.Serialization;
-using ValnovanUtil.Logger;
-using EpicUtil.Gui;
+using static ValnovanUtil;
+using static ValnovanUtil.Serialization;
+using static ValnovanUtil.Logger;
+using static ValnovanUtil.Gui;
 
 namespace Valnovan.Gui
 {
@@ -693,7 +693,7 @@ namespace Valnovan.Gui
                 {
                     // On failure a Windows Forms message box appears over the active window, and
                     // the current configuration is left as it was.
-                    GuiBase.ShowMessageBoxOverActiveWindow(
+                    ShowMessageBoxOverActiveWindow(
                         String.Format(
                             "Deserialization error {0}:  {1}",
                             exceptionThrown.GetType().Name,
@@ -706,7 +706,7 @@ namespace Valnovan.Gui
             }
             else
             {
-                GuiBase.ShowMessageBoxOverActiveWindow(
+                ShowMessageBoxOverActiveWindow(
                     "No text on clipboard to read from!",
                     null,
                     System.Windows.Forms.MessageBoxButtons.OK, 
@@ -738,7 +738,7 @@ namespace Valnovan.Gui
             }
             else
             {
-                GuiBase.ShowMessageBoxOverActiveWindow(
+                ShowMessageBoxOverActiveWindow(
                     String.Format(
                         "Serialization error {0}:  {1}",
                         exceptionThrown.GetType().Name,
@@ -788,7 +788,7 @@ namespace Valnovan.Gui
             }
             else
             {
-                GuiBase.ShowMessageBoxOverActiveWindow(
+                ShowMessageBoxOverActiveWindow(
                     String.Format(
                         "Load error {0}:  {1}",
                         exception.GetType().Name,
@@ -847,7 +847,7 @@ namespace Valnovan.Gui
                     RegistryKey_Settings, new Configuration()));
             if(exception != null)
             {
-                GuiBase.ShowMessageBoxOverActiveWindow(
+                ShowMessageBoxOverActiveWindow(
                     String.Format(
                         "Save error {0}:  {1}",
                         exception.GetType().Name,

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
+using EpicUtil = ValnovanUtil;
 
 namespace Valnovan.Gui
 {

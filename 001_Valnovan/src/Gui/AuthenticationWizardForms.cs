@@ -741,7 +741,7 @@ namespace Valnovan.Gui {
             this.buttonManageDevices.Size = new System.Drawing.Size(140, 31);
             this.buttonManageDevices.TabIndex = 11;
             this.buttonManageDevices.Text = "Manage Devices";
-            this.toolTip1.SetToolTip(this.buttonManageDevices, global::BraleTec.Resources.Error_DoesNotWork);
+            this.toolTip1.SetToolTip(this.buttonManageDevices, global::Valnovan.Resources.Error_DoesNotWork);
             this.buttonManageDevices.UseVisualStyleBackColor = false;
             this.buttonManageDevices.Click += new System.EventHandler(this.Click_ManageDevices);
             // 
@@ -840,7 +840,7 @@ namespace Valnovan.Gui {
             this.buttonHelpPasscode.TabIndex = 11;
             this.buttonHelpPasscode.TabStop = false;
             this.buttonHelpPasscode.Text = "?";
-            this.toolTip1.SetToolTip(this.buttonHelpPasscode, global::BraleTec.Resources.Tooltip_Passcode);
+            this.toolTip1.SetToolTip(this.buttonHelpPasscode, global::Valnovan.Resources.Tooltip_Passcode);
             this.buttonHelpPasscode.UseVisualStyleBackColor = false;
             // 
             // buttonHelpRemember
@@ -856,7 +856,7 @@ namespace Valnovan.Gui {
             this.buttonHelpRemember.TabIndex = 12;
             this.buttonHelpRemember.TabStop = false;
             this.buttonHelpRemember.Text = "?";
-            this.toolTip1.SetToolTip(this.buttonHelpRemember, global::BraleTec.Resources.Tooltip_RememberAuth);
+            this.toolTip1.SetToolTip(this.buttonHelpRemember, global::Valnovan.Resources.Tooltip_RememberAuth);
             this.buttonHelpRemember.UseVisualStyleBackColor = false;
             // 
             // checkRememberDevice
@@ -882,7 +882,7 @@ namespace Valnovan.Gui {
             this.buttonHelpPush.TabIndex = 9;
             this.buttonHelpPush.TabStop = false;
             this.buttonHelpPush.Text = "?";
-            this.toolTip1.SetToolTip(this.buttonHelpPush, global::BraleTec.Resources.Tooltip_Push);
+            this.toolTip1.SetToolTip(this.buttonHelpPush, global::Valnovan.Resources.Tooltip_Push);
             this.buttonHelpPush.UseVisualStyleBackColor = false;
             // 
             // buttonHelpPhone
@@ -898,7 +898,7 @@ namespace Valnovan.Gui {
             this.buttonHelpPhone.TabIndex = 10;
             this.buttonHelpPhone.TabStop = false;
             this.buttonHelpPhone.Text = "?";
-            this.toolTip1.SetToolTip(this.buttonHelpPhone, global::BraleTec.Resources.Tooltip_Phone);
+            this.toolTip1.SetToolTip(this.buttonHelpPhone, global::Valnovan.Resources.Tooltip_Phone);
             this.buttonHelpPhone.UseVisualStyleBackColor = false;
             // 
             // labelNeedHelp

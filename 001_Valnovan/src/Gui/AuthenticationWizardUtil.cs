@@ -6,16 +6,14 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows;
-using System.Windows.Interop;
+using System.Windows.Forms;
 
-using MileZoBase;
-using EpicUtil;
-using ValnovanUtil;
-using Authentication;
+using MileZoBase = ValnovanUtil;
+using EpicUtil = ValnovanUtil;
+using static ValnovanUtil;
+using static Valnovan.Authentication;
 using System.Security.Policy;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Threading;
 
 namespace Valnovan.Gui
 {
@@ -24,34 +22,23 @@ namespace Valnovan.Gui
         // Instance variables
         // PLEASE ADD A DESCRIPTION WHEN YOU ADD NEW ITEMS!
         // Objects representing the wizard GUI
-        private AuthenticationWizardWpf wizardWindowWpf;
         private AuthenticationWizardForms wizardWindowForms;
         private bool enteredDoneState;
 
         // Constants
         // ms between final status update and closing the GUI when the authentication was cancelled
         // in Forms model, just goes to the background without closing.  This is per legacy design.
-        private const int CloseDelay_Cancelled = 500;
+        protected const int CloseDelay_Cancelled = 500;
         // ms between final status update and closing the GUI, or going to the background
-        private const int CloseDelay_Normal = 50;
+        protected const int CloseDelay_Normal = 50;
 
 
         // Constructors
-        public AuthenticationWizardUtil(AuthenticationWizardWpf newWizardWindow)
+        /// <summary>
+        /// For the WPF window's subclass, <see cref="AuthenticationWizardUtilWpf"/>, which sets up its own window.
+        /// </summary>
+        protected AuthenticationWizardUtil()
         {
-            wizardWindowWpf = newWizardWindow;
-
-            // deal with closing of the window automatically
-            wizardDataModel.transaction.PropertyChanged +=
-                (sender, args) => wizardWindowWpf.Dispatcher.BeginInvoke(
-                    (Action)delegate { CloseWindowOnDone(sender, args); });
-
-            wizardWindowWpf.Loaded += wizardWindowWpf_Loaded;
-
-            wizardDataModel.transaction.NonResultFailure +=
-                (failureException) => wizardWindowWpf.Dispatcher.Invoke(
-                    (Action)delegate { Transaction_NonResultFailure(failureException); });
-            return;
         }
 
         public AuthenticationWizardUtil(AuthenticationWizardForms newWizardWindowForms)
@@ -80,7 +67,7 @@ namespace Valnovan.Gui
                 };
         }
 
-        private void Transaction_NonResultFailure(Exception failureException)
+        protected void Transaction_NonResultFailure(Exception failureException)
         {
             if (wizardDataModel.guiConfiguration.displayUntranslatedError == true)
             {
@@ -92,12 +79,6 @@ namespace Valnovan.Gui
         }
 
         // Event handlers
-        private void wizardWindowWpf_Loaded(object sender, System.Windows.RoutedEventArgs e)
-        {
-            OnWindowLoaded();
-            return;
-        }
-
         private void wizardWindowForms_Shown(object sender, EventArgs e)
         {
             OnWindowLoaded();
@@ -105,22 +86,14 @@ namespace Valnovan.Gui
         }
 
         // Event handling functions
-        private void OnWindowLoaded()
+        protected void OnWindowLoaded()
         {
             ValnovanUtil.Logger.globalLogger.WriteLine("AuthenticationWizard:  GUI ready", LogLevel.Verbose);
 
             // Track remote (WTS) session states
             if (RemoteDesktop.IsRemoteDesktopSession())
             {
-                if (wizardWindowWpf != null)
-                {
-                    RemoteDesktop.WTSRegisterCurrentSessionNotification(wizardWindowWpf, WindowMessageHook);
-                    wizardDataModel.windowHandle = EpicUtil.Gui.GetWindowHandle(wizardWindowWpf);
-                }
-                else
-                {
-                    RemoteDesktop.WTSRegisterCurrentSessionNotification(wizardWindowForms);
-                }
+                RegisterSessionNotification();
 
                 // Check if we're in a disconnecting state
                 RemoteDesktop.WTS_CONNECTSTATE_CLASS currentConnectState = RemoteDesktop.GetCurrentConnectionState();
@@ -247,27 +220,12 @@ namespace Valnovan.Gui
                 else
                 {
                     // 10011: The indefinite case
-                    if (wizardWindowWpf != null)
-                    {
-                        wizardWindowWpf.Close();
-                    }
-                    else
-                    {
-                        wizardWindowForms.Close();
-                    }
+                    CloseWindow();
                 }
             }
             else
             {
-                if (wizardWindowWpf != null)
-                {
-                    wizardWindowWpf.Close();
-                }
-                else
-                {
-                    wizardWindowForms.Close();
-                }
-
+                CloseWindow();
             }
 
             return;
@@ -430,17 +388,21 @@ namespace Valnovan.Gui
 
             ValnovanUtil.Logger.globalLogger.WriteLine("Error:  {0}", messageToDisplay);
 
-            if (wizardWindowWpf != null)
-            {
-                MessageBox.Show(wizardWindowWpf, messageToDisplay, captionToDisplay, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            else if (wizardWindowForms != null)
+            ShowErrorMessageBox(messageToDisplay, captionToDisplay);
+
+            return;
+        }
+
+        /// <summary>
+        /// Shows an error over the wizard window.
+        /// </summary>
+        protected virtual void ShowErrorMessageBox(string messageToDisplay, string captionToDisplay)
+        {
+            if (wizardWindowForms != null)
             {
                 System.Windows.Forms.MessageBox.Show(wizardWindowForms, messageToDisplay, captionToDisplay, System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Error, System.Windows.Forms.MessageBoxDefaultButton.Button1);
             }
-
-            return;
         }
 
         public void StartBrowser(Uri targetUrl)
@@ -508,14 +470,7 @@ namespace Valnovan.Gui
             // Cancel outside of the message hook
             if (cancelAuthentication)
             {
-                if (wizardWindowWpf != null)
-                {
-                    wizardWindowWpf.Dispatcher.BeginInvoke((Action)delegate { HardCancel(); });
-                }
-                else
-                {
-                    wizardWindowForms.BeginInvoke((Action)delegate { HardCancel(); });
-                }
+                BeginHardCancel();
             }
 
             return IntPtr.Zero;
@@ -535,12 +490,38 @@ namespace Valnovan.Gui
                 wizardDataModel.transaction.Cancel();
             }
 
-            if (wizardWindowWpf != null)
-            {
-                wizardWindowWpf.Close();
-                return;
-            }
+            CloseWindowForHardCancel();
+        }
 
+        /// <summary>
+        /// Registers the wizard window for remote session notifications.
+        /// </summary>
+        protected virtual void RegisterSessionNotification()
+        {
+            RemoteDesktop.WTSRegisterCurrentSessionNotification(wizardWindowForms);
+        }
+
+        /// <summary>
+        /// Closes the wizard window.
+        /// </summary>
+        protected virtual void CloseWindow()
+        {
+            wizardWindowForms.Close();
+        }
+
+        /// <summary>
+        /// Runs HardCancel on the wizard window's thread, after the current message.
+        /// </summary>
+        protected virtual void BeginHardCancel()
+        {
+            wizardWindowForms.BeginInvoke((Action)delegate { HardCancel(); });
+        }
+
+        /// <summary>
+        /// Closes the wizard window, dismissing a message box that blocks it.
+        /// </summary>
+        protected virtual void CloseWindowForHardCancel()
+        {
             EpicUtil.Gui.GuiThreadInfo foregroundWindowInfo;
             EpicUtil.Gui.GetCurrentWindowInfo(out foregroundWindowInfo);
 
@@ -557,7 +538,7 @@ namespace Valnovan.Gui
         }
 
         // Functions
-        private void CloseWindowOnDone(object sender, PropertyChangedEventArgs e)
+        protected void CloseWindowOnDone(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName.Equals("state", StringComparison.CurrentCultureIgnoreCase))
             {
@@ -629,58 +610,7 @@ namespace Valnovan.Gui
                     }
 
                     /* Final cleanup, close the wizard after a configured period. */
-                    if (wizardWindowWpf != null)
-                    {
-                        /* Wait enough for the status to deliver (timer based instead of event based). The time depends on
-                        * if the wizard was cancelled or not.
-                        */
-                        DispatcherTimer timer = new DispatcherTimer();
-
-                        if (wizardDataModel.transaction.cancelled == false)
-                        {
-                            /* Wait to display the badge */
-                            timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Cancelled);
-                        }
-                        else
-                        {
-                            /* Close the wizard quickly */
-                            timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Normal);
-                        }
-
-                        timer.Tick += delegate (object source, EventArgs args)
-                        {
-                            HardCancel();
-                            timer.Stop();
-                        };
-
-                        timer.IsEnabled = true;
-                    }
-                    else
-                    {
-                        /* Wait enough for the status to deliver (timer based instead of event based). The time depends on
-                        * if the wizard was cancelled or not.
-                        */
-                        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-
-                        if (wizardDataModel.transaction.cancelled == false)
-                        {
-                            /* Wait to display the badge */
-                            timer.Interval = CloseDelay_Cancelled;
-                        }
-                        else
-                        {
-                            /* Close the wizard quickly */
-                            timer.Interval = CloseDelay_Normal;
-                        }
-
-                        timer.Tick += delegate (object source, EventArgs args)
-                        {
-                            HardCancel();
-                            timer.Stop();
-                        };
-
-                        timer.Enabled = true;
-                    }
+                    StartCloseTimer();
 
                     enteredDoneState = true;
                 }
@@ -689,15 +619,41 @@ namespace Valnovan.Gui
             return;
         }
 
-        private AuthenticationDataModel wizardDataModel
+        /// <summary>
+        /// Closes the wizard after a delay that lets the final status show.
+        /// </summary>
+        protected virtual void StartCloseTimer()
+        {
+            /* Wait enough for the status to deliver (timer based instead of event based). The time depends on
+            * if the wizard was cancelled or not.
+            */
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+
+            if (wizardDataModel.transaction.cancelled == false)
+            {
+                /* Wait to display the badge */
+                timer.Interval = CloseDelay_Cancelled;
+            }
+            else
+            {
+                /* Close the wizard quickly */
+                timer.Interval = CloseDelay_Normal;
+            }
+
+            timer.Tick += delegate (object source, EventArgs args)
+            {
+                HardCancel();
+                timer.Stop();
+            };
+
+            timer.Enabled = true;
+        }
+
+        protected virtual AuthenticationDataModel wizardDataModel
         {
             get
             {
-                if (wizardWindowWpf != null)
-                {
-                    return wizardWindowWpf.dataModel;
-                }
-                else if (wizardWindowForms != null)
+                if (wizardWindowForms != null)
                 {
                     return wizardWindowForms.dataModel;
                 }

@@ -9,10 +9,10 @@ using System.Windows.Forms.VisualStyles;
 using System.Windows.Input;
 using System.Windows.Interop;
 
-using Authentication;
-using MileZoBase;
-using ValnovanUtil;
-using EpicUtil;
+using static Valnovan.Authentication;
+using MileZoBase = ValnovanUtil;
+using static ValnovanUtil;
+using EpicUtil = ValnovanUtil;
 
 namespace Valnovan.Gui
 {
@@ -31,7 +31,7 @@ namespace Valnovan.Gui
             PushParameters newPushInfo, string newServiceTrustToken, string newIssuer)
         {
             dataModel = new AuthenticationDataModel(newGuiConfiguration, newClient, newUserIdentity, newSourceIp, newPushInfo, newServiceTrustToken, this.Dispatcher, newIssuer);
-            wizardUtil = new AuthenticationWizardUtil(this);
+            wizardUtil = new AuthenticationWizardUtilWpf(this);
 
             if (dataModel.guiConfiguration.debugGui && ValnovanUtil.Logger.globalLogger.LogLevel == LogLevel.Normal)
             {

@@ -1,7 +1,7 @@
 using System;
 namespace Valnovan.Gui
 {
-    using Valnovan.Authentication;
+    using static Valnovan.Authentication;
 
     [System.Runtime.Serialization.DataContractAttribute()]
     public class Configuration : Authentication.Configuration, ICloneable

@@ -1,4 +1,4 @@
-using Authentication;
+using static Valnovan.Authentication;
 using System;
 using System.Globalization;
 using System.Resources;
@@ -7,8 +7,15 @@ using System.Windows.Data;
 
 namespace Valnovan.Gui
 {
+    /// <summary>
+    /// The WPF binding form of <see cref="DeviceToNameConverter"/>; kept apart so that the WinForms window loads no WPF type.
+    /// </summary>
     [ValueConversion(typeof(Device), typeof(string))]
-    public class DeviceToNameConverter : IValueConverter
+    public class DeviceToNameValueConverter : DeviceToNameConverter, IValueConverter
+    {
+    }
+
+    public class DeviceToNameConverter
     {
         Regex phoneEndingParser = new Regex(@"(.*)(-\d\d\d\d)");
         Regex phoneHidingParser = new Regex(@"\d");

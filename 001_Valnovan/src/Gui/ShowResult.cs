@@ -1,5 +1,5 @@
 using System;
-using Authentication;
+using static Valnovan.Authentication;
 
 namespace Valnovan.Gui
 {

@@ -1,7 +1,8 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
-using Valnovan.API;
-using Valnovan.Util.Serialization;
+using Valnovan;
+using Gui = Valnovan.Gui;
+using static ValnovanUtil.Serialization;
 
 namespace MileZo
 {

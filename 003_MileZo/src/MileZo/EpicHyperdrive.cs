@@ -1,11 +1,13 @@
-using Valnovan.API;
+using Valnovan;
+using Gui = Valnovan.Gui;
+using Util = ValnovanUtil;
 using Valnovan.Gui;
-using Valnovan.Util.Serialization;
+using static ValnovanUtil.Serialization;
 using Epic.Core.Authentication.AuthenticationCommon;
 using Epic.Core.Authentication.AuthenticationInterfaces;
 using System;
 using System.Collections.Generic;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens.Saml2;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;

@@ -46,5 +46,60 @@ namespace Valnovan {
                 resourceCulture = value;
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to the Manage Devices tooltip.
+        /// </summary>
+        internal static string Error_DoesNotWork {
+            get {
+                return ResourceManager.GetString("Error_DoesNotWork", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the passcode tooltip.
+        /// </summary>
+        internal static string Tooltip_Passcode {
+            get {
+                return ResourceManager.GetString("Tooltip_Passcode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the remember-this-device tooltip.
+        /// </summary>
+        internal static string Tooltip_RememberAuth {
+            get {
+                return ResourceManager.GetString("Tooltip_RememberAuth", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the push tooltip.
+        /// </summary>
+        internal static string Tooltip_Push {
+            get {
+                return ResourceManager.GetString("Tooltip_Push", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to the phone call tooltip.
+        /// </summary>
+        internal static string Tooltip_Phone {
+            get {
+                return ResourceManager.GetString("Tooltip_Phone", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Icon.
+        /// </summary>
+        internal static System.Drawing.Icon ValnovanWindowIcon {
+            get {
+                object obj = ResourceManager.GetObject("ValnovanWindowIcon", resourceCulture);
+                return ((System.Drawing.Icon)(obj));
+            }
+        }
     }
 }
