@@ -116,6 +116,7 @@ namespace Valnovan.Gui
             string newIssuer)
         {
             guiConfiguration = newGuiConfiguration;
+            valnovanUserName = newUserIdentity.identity;
 
             property_client = newClient;
 
@@ -298,9 +299,13 @@ namespace Valnovan.Gui
 
             set
             {
-                selectedMethod = AuthenticationMethod.Push;
-                NotifyPropertyChangedFromSetter();
-                transaction.factor = selectedMethod;
+                // A radio button that is cleared writes false: only the one that is set chooses the method.
+                if (value)
+                {
+                    selectedMethod = AuthenticationMethod.Push;
+                    NotifyPropertyChangedFromSetter();
+                    transaction.factor = selectedMethod;
+                }
             }
         }
 
@@ -313,9 +318,13 @@ namespace Valnovan.Gui
 
             set
             {
-                selectedMethod = AuthenticationMethod.Phone;
-                NotifyPropertyChangedFromSetter();
-                transaction.factor = selectedMethod;
+                // A radio button that is cleared writes false: only the one that is set chooses the method.
+                if (value)
+                {
+                    selectedMethod = AuthenticationMethod.Phone;
+                    NotifyPropertyChangedFromSetter();
+                    transaction.factor = selectedMethod;
+                }
             }
         }
 
@@ -328,9 +337,13 @@ namespace Valnovan.Gui
 
             set
             {
-                selectedMethod = AuthenticationMethod.Passcode;
-                NotifyPropertyChangedFromSetter();
-                transaction.factor = selectedMethod;
+                // A radio button that is cleared writes false: only the one that is set chooses the method.
+                if (value)
+                {
+                    selectedMethod = AuthenticationMethod.Passcode;
+                    NotifyPropertyChangedFromSetter();
+                    transaction.factor = selectedMethod;
+                }
             }
         }
 

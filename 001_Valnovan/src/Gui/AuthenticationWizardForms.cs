@@ -187,8 +187,9 @@ namespace Valnovan.Gui {
             factorRadioPhone.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPhone"));
 
             // The dotted path binds to the passcode property of the model's nested transaction
-            // object.
-            passcode.DataBindings.Add(new Binding(PropertyName_Control_Text, dataModel, "transaction.passcode"));
+            // object. It is written as the text changes, not on validation: Mono validates (and
+            // writes) every bound control again when the form closes, after the transaction is done.
+            passcode.DataBindings.Add(new Binding(PropertyName_Control_Text, dataModel, "transaction.passcode", false, DataSourceUpdateMode.OnPropertyChanged));
 
             labelNeedHelp.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "guiConfiguration.showNeedHelp"));
             buttonHelpPush.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPush"));
@@ -245,13 +246,16 @@ namespace Valnovan.Gui {
                 this.CenterToScreen();
             }
 
-            // Starts the transaction only in a valid session; otherwise HardCancel runs before the
-            // form is even shown.
-            if (dataModel.isValidWindowsSession) {
-                dataModel.transaction.StartGetCapabilities();
-            } else {
-                wizardUtil.HardCancel();
-            }
+            // Starts the transaction only in a valid session; otherwise HardCancel runs. Both wait
+            // for Shown, once the form and its controls have handles: events that arrive before
+            // that are dropped.
+            Shown += (sender, args) => {
+                if (dataModel.isValidWindowsSession) {
+                    dataModel.transaction.StartGetCapabilities();
+                } else {
+                    wizardUtil.HardCancel();
+                }
+            };
         }
 
         /// <summary>

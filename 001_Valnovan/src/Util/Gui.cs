@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -153,13 +155,19 @@ public static partial class ValnovanUtil
         /// <summary>
         /// Base class for objects that notify observers of property changes.
         /// </summary>
+        /// <remarks>
+        /// WinForms bindings on Mono listen only for a "(property)Changed" event, so each property also shows one,
+        /// raised from PropertyChanged; on .NET Framework the bindings use PropertyChanged itself.
+        /// </remarks>
         [DataContract]
-        public class GuiBase : INotifyPropertyChanged
+        public class GuiBase : INotifyPropertyChanged, ICustomTypeDescriptor
         {
             /// <summary>
             /// Raised when a property changes.
             /// </summary>
             public event PropertyChangedEventHandler PropertyChanged;
+
+            private readonly Dictionary<Tuple<string, Delegate>, PropertyChangedEventHandler> propertyChangedEventHandlers = new Dictionary<Tuple<string, Delegate>, PropertyChangedEventHandler>();
 
             /// <summary>
             /// Raises PropertyChanged for the property whose setter calls this.
@@ -226,6 +234,77 @@ public static partial class ValnovanUtil
             protected void ClearPropertyChanged()
             {
                 this.PropertyChanged = null;
+            }
+
+            AttributeCollection ICustomTypeDescriptor.GetAttributes() { return TypeDescriptor.GetAttributes(this, true); }
+            string ICustomTypeDescriptor.GetClassName() { return TypeDescriptor.GetClassName(this, true); }
+            string ICustomTypeDescriptor.GetComponentName() { return TypeDescriptor.GetComponentName(this, true); }
+            TypeConverter ICustomTypeDescriptor.GetConverter() { return TypeDescriptor.GetConverter(this, true); }
+            EventDescriptor ICustomTypeDescriptor.GetDefaultEvent() { return TypeDescriptor.GetDefaultEvent(this, true); }
+            PropertyDescriptor ICustomTypeDescriptor.GetDefaultProperty() { return TypeDescriptor.GetDefaultProperty(this, true); }
+            object ICustomTypeDescriptor.GetEditor(Type editorBaseType) { return TypeDescriptor.GetEditor(this, editorBaseType, true); }
+            PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties() { return TypeDescriptor.GetProperties(this, true); }
+            PropertyDescriptorCollection ICustomTypeDescriptor.GetProperties(Attribute[] attributes) { return TypeDescriptor.GetProperties(this, attributes, true); }
+            object ICustomTypeDescriptor.GetPropertyOwner(PropertyDescriptor pd) { return this; }
+            EventDescriptorCollection ICustomTypeDescriptor.GetEvents() { return ((ICustomTypeDescriptor)this).GetEvents(null); }
+
+            /// <summary>
+            /// The events of the class, and a "(property)Changed" event for each property.
+            /// </summary>
+            EventDescriptorCollection ICustomTypeDescriptor.GetEvents(Attribute[] attributes)
+            {
+                List<EventDescriptor> events = TypeDescriptor.GetEvents(this, attributes, true).Cast<EventDescriptor>().ToList();
+                foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(this, true))
+                {
+                    events.Add(new PropertyChangedEventDescriptor(property.Name, this.GetType()));
+                }
+                return new EventDescriptorCollection(events.ToArray());
+            }
+
+            /// <summary>
+            /// A "(property)Changed" event raised when PropertyChanged names the property.
+            /// </summary>
+            private class PropertyChangedEventDescriptor : EventDescriptor
+            {
+                private readonly string propertyName;
+                private readonly Type componentType;
+
+                public PropertyChangedEventDescriptor(string propertyName, Type componentType)
+                    : base(propertyName + "Changed", null)
+                {
+                    this.propertyName = propertyName;
+                    this.componentType = componentType;
+                }
+
+                public override Type ComponentType { get { return this.componentType; } }
+                public override Type EventType { get { return typeof(EventHandler); } }
+                public override bool IsMulticast { get { return true; } }
+
+                public override void AddEventHandler(object component, Delegate value)
+                {
+                    var source = (GuiBase)component;
+                    PropertyChangedEventHandler handler = (sender, args) =>
+                    {
+                        if (args.PropertyName == this.propertyName)
+                        {
+                            ((EventHandler)value)(sender, EventArgs.Empty);
+                        }
+                    };
+                    source.propertyChangedEventHandlers[Tuple.Create(this.propertyName, value)] = handler;
+                    source.PropertyChanged += handler;
+                }
+
+                public override void RemoveEventHandler(object component, Delegate value)
+                {
+                    var source = (GuiBase)component;
+                    var key = Tuple.Create(this.propertyName, value);
+                    PropertyChangedEventHandler handler;
+                    if (source.propertyChangedEventHandlers.TryGetValue(key, out handler))
+                    {
+                        source.PropertyChanged -= handler;
+                        source.propertyChangedEventHandlers.Remove(key);
+                    }
+                }
             }
         }
     }
