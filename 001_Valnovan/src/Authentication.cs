@@ -103,7 +103,7 @@ namespace Valnovan
 
                 newResult = this.TranslateWaitforstatusFailureToAuthenticateResult(failureException);
                 retryMethod = true;
-                return (newResult == null);
+                return (newResult != null);
             }
 
             public Authentication.AuthenticateResult TranslateWaitforstatusFailureToAuthenticateResult(Exception failureException)
