@@ -748,7 +748,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
         }
 
         if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.UsernameOnly) {
-            valnovanUsername = specifiedUsername;
+            valnovanUsername = exactUsername;
         } else if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.SAM) {
             if (valnovanDomain != null && valnovanDomain.Length > 0) {
                 valnovanUsername = String.Format("{0}\\{1}", valnovanDomain, exactUsername);
