@@ -20,7 +20,19 @@ public sealed class ServiceFixture : IDisposable
 
     public int port { get; }
 
-    public ServiceFixture()
+    /// <summary>
+    /// The requests the stand-in logged ("GET /auth/v2/check -> 401"), in order.
+    /// </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> requests { get; } = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+    public ServiceFixture() : this(0)
+    {
+    }
+
+    /// <summary>
+    /// A stand-in whose clock runs clockOffset seconds ahead of this machine's.
+    /// </summary>
+    internal ServiceFixture(long clockOffset)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -28,7 +40,7 @@ public sealed class ServiceFixture : IDisposable
         listener.Stop();
         string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
         string dll = Path.Combine(root, "stubs", "ValnovanService", "bin", "Debug", "net10.0", "ValnovanService.dll");
-        var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port {1}", dll, this.port))
+        var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port {1} --clock-offset {2}", dll, this.port, clockOffset))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -44,7 +56,13 @@ public sealed class ServiceFixture : IDisposable
             throw new InvalidOperationException("The service stand-in did not start: " + this.service.StandardError.ReadToEnd());
         }
         // The stand-in logs every request: keep its pipe drained.
-        new System.Threading.Thread(() => this.service.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+        new System.Threading.Thread(() =>
+        {
+            while ((line = this.service.StandardOutput.ReadLine()) != null)
+            {
+                this.requests.Enqueue(line);
+            }
+        }) { IsBackground = true }.Start();
     }
 
     /// <summary>
