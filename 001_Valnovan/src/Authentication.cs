@@ -3119,13 +3119,13 @@ namespace Valnovan
             /// Verb displayed with the pushed request on the device.  Sent only if not empty.
             /// </summary>
             [DataMember]
-            public String displayUserActionVerb;
+            public String displayUserActionVerb { get; set; }
 
             /// <summary>
             /// If not empty, the username displayed with the push request instead of the authenticated username.
             /// </summary>
             [DataMember]
-            public String displayUsernameOverride;
+            public String displayUsernameOverride { get; set; }
 
             /// <summary>
             /// Additional key/value pairs sent with the push request for display on the device.  Sent only if not empty.
