@@ -300,12 +300,12 @@ namespace Valnovan.Gui
         {
             get
             {
-                if(this.guiConfig.failPolicy == Authentication.FailSecure)
+                if(this.guiConfig.failPolicy.Equals(Authentication.FailSecure))
                 {
                     return true;
                 }
                 else if(
-                    this.guiConfig.failPolicy == Authentication.FailOpen)
+                    this.guiConfig.failPolicy.Equals(Authentication.FailOpen))
                 {
                     return false;
                 }
@@ -357,7 +357,7 @@ namespace Valnovan.Gui
             this.guiConfig = new Configuration();
             this.guiConfig.agentString = "CsharpTestHarness";
             // Both objects must exist before InitializeComponent, because the markup binds text
-            // boxes into fields of pushParameters and those bindings resolve against the instance
+            // boxes into properties of pushParameters and those bindings resolve against the instance
             // present then; the property has no change notice, so replacing it later would leave
             // the boxes writing to the old object.
             this.pushParameters = new Authentication.PushParameters();
@@ -393,6 +393,7 @@ namespace Valnovan.Gui
             // The level is set before Initialize, so DEBUG is already in effect for the process
             // info written next.
             Logger.globalLogger.LogLevel = LogLevel.DEBUG;
+            Logger.globalLogger.enableLogging = true;
             Logger.globalLogger.Initialize(testHarnessConfig);
             Logger.globalLogger.LogProcessInfo();
 
