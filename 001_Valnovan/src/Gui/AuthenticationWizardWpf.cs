@@ -232,6 +232,7 @@ namespace Valnovan.Gui
             {
                 dataModel.selectedMethod = AuthenticationMethod.Passcode;
             }
+            FactorRadioPasscode.IsChecked = true;
 
             return;
         }
