@@ -545,7 +545,7 @@ namespace Valnovan
                                 this.NotifyPropertyChangedFromSetter();
                             }
                         }
-                        else if (this.property_factor != value)
+                        else
                         {
                             this.failureException = ValnovanUtil.DoNothrow(() => { throw new InvalidOperationException("Property factor can only be changed while in ready or waiting for authentication."); });
                         }
@@ -586,7 +586,7 @@ namespace Valnovan
                                 this.NotifyPropertyChangedFromSetter();
                             }
                         }
-                        else if (!string.Equals(this.property_targetDeviceId, value))
+                        else
                         {
                             this.failureException = ValnovanUtil.DoNothrow(() => { throw new InvalidOperationException("Property targetDeviceId can only be changed while in ready or waiting for authentication."); });
                         }

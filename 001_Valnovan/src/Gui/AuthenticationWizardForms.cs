@@ -187,9 +187,8 @@ namespace Valnovan.Gui {
             factorRadioPhone.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPhone"));
 
             // The dotted path binds to the passcode property of the model's nested transaction
-            // object. It is written as the text changes, not on validation: Mono validates (and
-            // writes) every bound control again when the form closes, after the transaction is done.
-            passcode.DataBindings.Add(new Binding(PropertyName_Control_Text, dataModel, "transaction.passcode", false, DataSourceUpdateMode.OnPropertyChanged));
+            // object.
+            passcode.DataBindings.Add(new Binding(PropertyName_Control_Text, dataModel, "transaction.passcode"));
 
             labelNeedHelp.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "guiConfiguration.showNeedHelp"));
             buttonHelpPush.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPush"));
@@ -317,6 +316,15 @@ namespace Valnovan.Gui {
                             controlPanel.Enabled = false;
                         }
                         buttonLogin.Enabled = enableLoginButton;
+
+                        // The transaction takes settings only while it waits for a request. Mono
+                        // writes every binding back on validation, and so when the form closes;
+                        // the controls write nothing back at other times.
+                        foreach (Control control in controlPanel.Controls) {
+                            foreach (Binding binding in control.DataBindings) {
+                                binding.DataSourceUpdateMode = controlPanel.Enabled ? DataSourceUpdateMode.OnValidation : DataSourceUpdateMode.Never;
+                            }
+                        }
 
                         // Focus the login button on the first transition to waiting for authentication.
                         if (dataModel.firstTransitionToWaitingForAuth) {
