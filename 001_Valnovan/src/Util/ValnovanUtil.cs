@@ -176,24 +176,42 @@ public static partial class ValnovanUtil
         public string name;
 
         /// <summary>
-        /// The thread running DoWork, or null when none has started.
+        /// The thread running DoWork, or null when none has started. It is a thread of its own (not a pool thread),
+        /// so it ends with the work: callers join it and abort it.
         /// </summary>
         public Thread workerThread;
 
         /// <summary>
-        /// Records the worker thread, then runs the work; an abort ends the work as cancelled.
+        /// Runs the work on a thread of its own and waits for it; an abort ends the work as cancelled,
+        /// another exception is passed on to the BackgroundWorker.
         /// </summary>
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            this.workerThread = Thread.CurrentThread;
-            try
+            ExceptionDispatchInfo thrown = null;
+            var thread = new Thread(() =>
             {
-                base.OnDoWork(e);
-            }
-            catch (ThreadAbortException)
+                try
+                {
+                    base.OnDoWork(e);
+                }
+                catch (ThreadAbortException)
+                {
+                    e.Cancel = true;
+                    Thread.ResetAbort();
+                }
+                catch (Exception exception)
+                {
+                    thrown = ExceptionDispatchInfo.Capture(exception);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Name = this.name;
+            this.workerThread = thread;
+            thread.Start();
+            thread.Join();
+            if (thrown != null)
             {
-                e.Cancel = true;
-                Thread.ResetAbort();
+                thrown.Throw();
             }
         }
 
