@@ -1366,7 +1366,7 @@ namespace Valnovan
                                     this.UpdateAuthenticationResult(failureResult);
                                     abort = true;
                                 }
-                                else
+                                else if (this.NonResultFailure != null)
                                 {
                                     this.NonResultFailure(authStatusResult.error);
                                 }
