@@ -1496,7 +1496,7 @@ namespace Valnovan
                     this.cancellationEvent.Set();
 
                     // Conservative since worker thread can hang and keeps object from shutting down
-                    if (!this.workerThread.workerThread.Join(200))
+                    if (this.workerThread.workerThread != null && !this.workerThread.workerThread.Join(200))
                     {
                         this.workerThread.CancelAsync();
                     }
