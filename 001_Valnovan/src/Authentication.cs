@@ -1540,6 +1540,7 @@ namespace Valnovan
                 this.StartGetCapabilities();
 
                 var exitReason = waitCompleteEvent.WaitOne(timeout);
+                success = exitReason;
 
                 this.PropertyChanged -= stateChangedEventHandler;
 
@@ -1551,7 +1552,7 @@ namespace Valnovan
                     {
                         if (String.Equals(args.PropertyName, "state"))
                         {
-                            if (this.state == State.Done)
+                            if (this.state == State.Done || this.state == State.WaitingForAuthenticationRequest)
                             {
                                 waitCompleteEvent.Set();                                
                             }
