@@ -1366,7 +1366,7 @@ namespace Valnovan
                                     this.UpdateAuthenticationResult(failureResult);
                                     abort = true;
                                 }
-                                else
+                                else if (this.NonResultFailure != null)
                                 {
                                     this.NonResultFailure(authStatusResult.error);
                                 }
@@ -1496,7 +1496,7 @@ namespace Valnovan
                     this.cancellationEvent.Set();
 
                     // Conservative since worker thread can hang and keeps object from shutting down
-                    if (!this.workerThread.workerThread.Join(200))
+                    if (this.workerThread.workerThread != null && !this.workerThread.workerThread.Join(200))
                     {
                         this.workerThread.CancelAsync();
                     }
@@ -1540,6 +1540,7 @@ namespace Valnovan
                 this.StartGetCapabilities();
 
                 var exitReason = waitCompleteEvent.WaitOne(timeout);
+                success = exitReason;
 
                 this.PropertyChanged -= stateChangedEventHandler;
 
@@ -1551,7 +1552,7 @@ namespace Valnovan
                     {
                         if (String.Equals(args.PropertyName, "state"))
                         {
-                            if (this.state == State.Done)
+                            if (this.state == State.Done || this.state == State.WaitingForAuthenticationRequest)
                             {
                                 waitCompleteEvent.Set();                                
                             }
