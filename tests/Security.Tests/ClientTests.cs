@@ -310,10 +310,7 @@ public class ClientTests
     [InlineData(false)]
     public void UnreachableServiceFollowsFailurePolicy(bool failOpen)
     {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int closedPort = ServiceFixture.ClosedPort();
         using (var client = this.CreateClient(configuration =>
         {
             configuration.connectViaPort = closedPort;

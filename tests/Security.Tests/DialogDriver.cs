@@ -115,17 +115,23 @@ public static class DialogDriver
     }
 
     /// <summary>
-    /// Clicks a button or link as a user would, on the form's thread.
+    /// Clicks a button or link as a user would, on the form's thread: the field being left is validated first.
     /// </summary>
     public static void Click(Form form, string name)
     {
         Control control = WaitForControl<Control>(form, name);
         OnUi(form, () =>
         {
+            form.ValidateChildren();
             var button = control as IButtonControl;
+            var link = control as LinkLabel;
             if (button != null)
             {
                 button.PerformClick();
+            }
+            else if (link != null)
+            {
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
             }
             else
             {
@@ -133,6 +139,23 @@ public static class DialogDriver
             }
             return true;
         });
+    }
+
+    /// <summary>
+    /// Sets a control's property on the form's thread, as typing or clicking it would.
+    /// </summary>
+    public static void Set(Form form, Action change)
+    {
+        form.Invoke(change);
+    }
+
+    /// <summary>
+    /// Waits until the dialog's status box shows the text.
+    /// </summary>
+    public static void WaitForStatus(Form form, string text)
+    {
+        TextBox status = Control<TextBox>(form, "statusUpdate");
+        WaitFor(() => OnUi(form, () => status.Text.Contains(text)) ? status : null, "status " + text);
     }
 
     /// <summary>

@@ -79,6 +79,18 @@ public sealed class ServiceFixture : IDisposable
         return configuration;
     }
 
+    /// <summary>
+    /// A port of this machine that nothing listens on.
+    /// </summary>
+    public static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return closedPort;
+    }
+
     public void Dispose()
     {
         if (!this.service.HasExited)

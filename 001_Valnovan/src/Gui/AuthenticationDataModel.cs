@@ -596,13 +596,16 @@ namespace Valnovan.Gui
                         property_selectableDevices.Add(guiAllTokensDevice);
                         property_selectableDevicesBindingList.Add(guiAllTokensDevice);
                     }
+
+                    enrollmentPortal = transaction.mobileEnrollmentUrl;
                 }
 
                 if (transaction.knownUser)
                 {
                     if (transaction.canAuthenticate)
                     {
-                        if (selectableDevices.Count > 0)
+                        // A later return here (after a failed try) keeps the device and method the user chose.
+                        if (selectableDevices.Count > 0 && firstTransitionToWaitingForAuth)
                         {
                             selectedDevice = selectableDevices[0];
 

@@ -196,6 +196,7 @@ namespace Valnovan.Gui {
             buttonHelpPhone.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPhone"));
             buttonHelpRemember.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "guiConfiguration.permitRememberAuthentication"));
             checkRememberDevice.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "guiConfiguration.permitRememberAuthentication"));
+            checkRememberDevice.DataBindings.Add(new Binding(PropertyName_Button_Checked, dataModel, "rememberAuthentication"));
 
             factorRadioPasscode.DataBindings.Add(new Binding(PropertyName_Button_Checked, dataModel, "useMethodPasscode"));
             factorRadioPasscode.DataBindings.Add(new Binding(PropertyName_Control_Visible, dataModel, "showMethodPasscode"));

@@ -499,6 +499,7 @@ namespace Valnovan.Gui
         protected virtual void RegisterSessionNotification()
         {
             RemoteDesktop.WTSRegisterCurrentSessionNotification(wizardWindowForms);
+            wizardDataModel.windowHandle = wizardWindowForms.Handle;
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace Valnovan.Gui
         {
             get
             {
-                return false;
+                return this.property_permitEnrollment;
             }
             [System.Runtime.CompilerServices.MethodImplAttribute(
                 System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
