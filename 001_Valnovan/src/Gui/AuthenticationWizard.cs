@@ -153,7 +153,7 @@ namespace Valnovan.Gui
                 // Show the error to the user
                 NativeWindow parentWindow = new NativeWindow();
                 parentWindow.AssignHandle(parentWindowHandle);
-                MessageBox.Show(parentWindow, errorMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(parentWindowHandle != IntPtr.Zero ? parentWindow : null, errorMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 return returnValue;
             }
