@@ -131,6 +131,7 @@ namespace Valnovan.WindowsLogon
         if (!config.IsValid())
         {
           config.enableDebugLogging = true; // can't assume any logging is in effect
+          Logger.globalLogger.enableLogging = true;
           Logger.globalLogger.WriteLine("Logging force enabled due to invalid configuration");
         }
 
@@ -248,6 +249,7 @@ namespace Valnovan.WindowsLogon
               }
               else
               {
+                permitAccess = true;
                 Logger.globalLogger.WriteLine("Result:  Allow.  {0}", resultMessage);
               }
             }
