@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -13,13 +14,37 @@ public static class DialogDriver
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// Starts the call on an STA thread, as a host program's UI thread; Result waits for it.
+    /// The one STA thread that runs the calls, as a host program's UI thread. Mono's WindowsFormsSynchronizationContext
+    /// posts to a single control made on the first thread that creates a control, so every dialog of the process must
+    /// run on that same thread: a dialog on a later thread never receives the model's posted updates.
+    /// </summary>
+    private static readonly BlockingCollection<Action> calls = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var queue = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (Action call in queue.GetConsumingEnumerable())
+            {
+                call();
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        return queue;
+    }
+
+    /// <summary>
+    /// Starts the call on the UI thread; Result waits for it.
     /// </summary>
     public static Func<T> Start<T>(Func<T> call)
     {
         T result = default(T);
         Exception error = null;
-        var thread = new Thread(() =>
+        var done = new ManualResetEventSlim();
+        calls.Add(() =>
         {
             try
             {
@@ -29,13 +54,11 @@ public static class DialogDriver
             {
                 error = e;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
         return () =>
         {
-            if (!thread.Join(Patience))
+            if (!done.Wait(Patience))
             {
                 throw new TimeoutException("The call did not return; open: " + string.Join(", ", OpenForms().Select(f => f.GetType().Name)));
             }
