@@ -12,6 +12,7 @@ using System.Windows.Forms;
 public static class DialogDriver
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+    private static Exception clickError;
 
     /// <summary>
     /// The one STA thread that runs the calls, as a host program's UI thread. Mono's WindowsFormsSynchronizationContext
@@ -100,7 +101,7 @@ public static class DialogDriver
             }
             Thread.Sleep(100);
         }
-        throw new TimeoutException("Waited in vain for " + what);
+        throw new TimeoutException("Waited in vain for " + what + ((clickError != null) ? "; the last click threw " + clickError : ""));
     }
 
     /// <summary>
@@ -108,7 +109,7 @@ public static class DialogDriver
     /// </summary>
     public static Form WaitForForm(string typeName)
     {
-        return WaitFor(() => OpenForms().FirstOrDefault(f => f.GetType().Name == typeName && f.IsHandleCreated && f.Visible), typeName);
+        return WaitFor(() => OpenForms().FirstOrDefault(f => f.GetType().Name == typeName && !f.IsDisposed && f.IsHandleCreated && f.Visible), typeName);
     }
 
     /// <summary>
@@ -143,25 +144,32 @@ public static class DialogDriver
     public static void Click(Form form, string name)
     {
         Control control = WaitForControl<Control>(form, name);
-        OnUi(form, () =>
+        // Posted, not waited for: a click may open a modal message box.
+        form.BeginInvoke((Action)(() =>
         {
+          try
+          {
             form.ValidateChildren();
             var button = control as IButtonControl;
             var link = control as LinkLabel;
-            if (button != null)
-            {
-                button.PerformClick();
-            }
-            else if (link != null)
+            if (link != null)
             {
                 typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+            }
+            else if (button != null)
+            {
+                button.PerformClick();
             }
             else
             {
                 control.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
             }
-            return true;
-        });
+          }
+          catch (Exception e)
+          {
+            clickError = e;
+          }
+        }));
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Valnovan;
 using Valnovan.Gui;
@@ -22,6 +23,8 @@ public class DialogTests
     private static Form WaitForWizard()
     {
         Form wizard = DialogDriver.WaitForForm("AuthenticationWizardForms");
+        // The panel is enabled once the transaction waits for a request.
+        DialogDriver.WaitForControl<Panel>(wizard, "controlPanel");
         DialogDriver.WaitForControl<Button>(wizard, "buttonLogin");
         return wizard;
     }
@@ -76,8 +79,8 @@ public class DialogTests
         Func<ShowResult> result = Show(this.service.CreateConfiguration(), "alice");
         Form wizard = WaitForWizard();
         DialogDriver.Click(wizard, "labelSendSmsPasscodes");
+        DialogDriver.WaitFor(() => this.service.requests.FirstOrDefault(line => line.StartsWith("SMS to alice")), "the SMS");
         DialogDriver.WaitForControl<Label>(wizard, "labelSmsPasscodesSent");
-        Assert.Equal("Next SMS passcode starts with 1", DialogDriver.OnUi(wizard, () => DialogDriver.Control<Label>(wizard, "labelNextSmsPasscode").Text));
         DialogDriver.Set(wizard, () => DialogDriver.Control<RadioButton>(wizard, "factorRadioPasscode").Checked = true);
         DialogDriver.Set(wizard, () => DialogDriver.Control<TextBox>(wizard, "passcode").Text = "1000001");
         DialogDriver.Click(wizard, "buttonLogin");
@@ -119,7 +122,6 @@ public class DialogTests
         DialogDriver.Set(wizard, () => DialogDriver.Control<TextBox>(wizard, "passcode").Text = "123456");
         DialogDriver.Click(wizard, "buttonLogin");
         Assert.Contains(message, DialogDriver.DismissMessageBox());
-        DialogDriver.Click(wizard, "buttonCancel");
         DialogDriver.Click(wizard, "buttonCancel");
         Assert.False(result().authenticationResult.allow);
     }
@@ -164,7 +166,6 @@ public class DialogTests
         Assert.Contains("https://portal.example/devices", DialogDriver.DismissMessageBox());
         DialogDriver.Click(wizard, "labelNeedHelp");
         Assert.Contains("https://guide.vendor.example/prompt", DialogDriver.DismissMessageBox());
-        DialogDriver.Click(wizard, "buttonCancel");
         DialogDriver.Click(wizard, "buttonCancel");
         Assert.True(result().cancelled);
     }

@@ -299,6 +299,10 @@ namespace Valnovan.Gui {
             if (this.IsHandleCreated) {
                 if (string.Compare(e.PropertyName, "state", ignoreCase: true) == 0) {
                     this.BeginInvoke((Action)(() => {
+                        // Mono still runs a posted call once the window is gone, where .NET drops it.
+                        if (IsDisposed) {
+                            return;
+                        }
                         // State is read again inside the posted delegate, so it reflects the state
                         // when the delegate runs, not when the event fired.
                         var state = dataModel.transaction.state;
@@ -317,15 +321,7 @@ namespace Valnovan.Gui {
                             controlPanel.Enabled = false;
                         }
                         buttonLogin.Enabled = enableLoginButton;
-
-                        // The transaction takes settings only while it waits for a request. Mono
-                        // writes every binding back on validation, and so when the form closes;
-                        // the controls write nothing back at other times.
-                        foreach (Control control in controlPanel.Controls) {
-                            foreach (Binding binding in control.DataBindings) {
-                                binding.DataSourceUpdateMode = controlPanel.Enabled ? DataSourceUpdateMode.OnValidation : DataSourceUpdateMode.Never;
-                            }
-                        }
+                        WriteBindingsBack(controlPanel.Enabled);
 
                         // Focus the login button on the first transition to waiting for authentication.
                         if (dataModel.firstTransitionToWaitingForAuth) {
@@ -537,9 +533,26 @@ namespace Valnovan.Gui {
         /// Demands full trust of every caller up the stack before this override runs.
         /// </summary>
         [System.Security.Permissions.PermissionSetAttribute(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
+        /// <summary>
+        /// Mono writes every binding back whenever it validates, .NET only the values the user changed: the controls
+        /// write back only while the transaction waits for a request, and not once the form closes.
+        /// </summary>
+        private void WriteBindingsBack(bool writeBack) {
+            foreach (Control control in controlPanel.Controls) {
+                foreach (Binding binding in control.DataBindings) {
+                    binding.DataSourceUpdateMode = writeBack ? DataSourceUpdateMode.OnValidation : DataSourceUpdateMode.Never;
+                }
+            }
+        }
+
         protected override void WndProc(ref Message windowMessage) {
+            const int WM_CLOSE = 0x0010;
             bool isIntercepted = false;
             IntPtr returnCode = IntPtr.Zero;
+
+            if (windowMessage.Msg == WM_CLOSE) {
+                WriteBindingsBack(false);
+            }
 
             // Every window message goes to wizardUtil first. When it sets isIntercepted, its
             // return value becomes the message result and the base handler is skipped.

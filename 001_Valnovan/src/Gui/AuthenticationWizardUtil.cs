@@ -51,7 +51,8 @@ namespace Valnovan.Gui
                 {
                     if (wizardWindowForms.IsHandleCreated)
                     {
-                        wizardWindowForms.BeginInvoke((Action)delegate { CloseWindowOnDone(sender, args); });
+                        // Mono still runs a posted call once the window is gone, where .NET drops it.
+                        wizardWindowForms.BeginInvoke((Action)delegate { if (!wizardWindowForms.IsDisposed) CloseWindowOnDone(sender, args); });
                     }
                 };
 
