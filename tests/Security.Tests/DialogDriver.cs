@@ -190,6 +190,18 @@ public static class DialogDriver
     }
 
     /// <summary>
+    /// Closes whatever a test left open and waits until the UI thread is free, so that the next test starts clean.
+    /// </summary>
+    public static void CloseAll()
+    {
+        foreach (Form form in OpenForms().Where(f => !f.IsDisposed && f.IsHandleCreated && f.Visible && (f.GetType().Name == "AuthenticationWizardForms" || f.GetType().Name == "MessageBoxForm")))
+        {
+            form.BeginInvoke((Action)(() => form.Close()));
+        }
+        Start(() => true)();
+    }
+
+    /// <summary>
     /// Waits for a message box, closes it, and returns its text.
     /// </summary>
     public static string DismissMessageBox()

@@ -6,13 +6,18 @@ using Valnovan.Gui;
 using Xunit;
 
 [Collection("service")]
-public class DialogTests
+public class DialogTests : IDisposable
 {
     private readonly ServiceFixture service;
 
     public DialogTests(ServiceFixture service)
     {
         this.service = service;
+    }
+
+    public void Dispose()
+    {
+        DialogDriver.CloseAll();
     }
 
     private static Func<ShowResult> Show(Configuration configuration, string username)
