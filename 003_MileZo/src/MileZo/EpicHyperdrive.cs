@@ -197,7 +197,7 @@ namespace MileZo
 
                 if (string.IsNullOrWhiteSpace(valnovanUsername))
                 {
-                    errorDetail = string.Format("Username key {0} not provided to the Valnovan authentication device.  Cannot authenticate user.",InfoKey_WindowsUsername);
+                    errorDetail = string.Format("Username key {0} not provided to the Valnovan authentication device.  Cannot authenticate user.",(configuration.usernameSource == EpicUsernameSource.Epic) ? InfoKey_EpicUsername : InfoKey_WindowsUsername);
                     errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Fault, errorDetail);
                     throw new PerformActionValidationException(errorMessage, errorDetail);
                 }
