@@ -13,13 +13,16 @@ public static class DialogDriver
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// Starts the call on an STA thread, as a host program's UI thread; Result waits for it.
+    /// Starts the call on the STA thread that plays the host program's UI thread; Result waits for it. All calls
+    /// share that one thread, as in a host: Mono's WindowsFormsSynchronizationContext posts only to the first
+    /// thread of the process that made a control.
     /// </summary>
     public static Func<T> Start<T>(Func<T> call)
     {
         T result = default(T);
         Exception error = null;
-        var thread = new Thread(() =>
+        var done = new ManualResetEventSlim();
+        UiCalls.Add(() =>
         {
             try
             {
@@ -29,13 +32,11 @@ public static class DialogDriver
             {
                 error = e;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
         return () =>
         {
-            if (!thread.Join(Patience))
+            if (!done.Wait(Patience))
             {
                 throw new TimeoutException("The call did not return; open: " + string.Join(", ", OpenForms().Select(f => f.GetType().Name)));
             }
@@ -45,6 +46,24 @@ public static class DialogDriver
             }
             return result;
         };
+    }
+
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiCalls = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var calls = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (Action call in calls.GetConsumingEnumerable())
+            {
+                call();
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        return calls;
     }
 
     private static Form[] OpenForms()
@@ -136,11 +155,12 @@ public static class DialogDriver
     }
 
     /// <summary>
-    /// Waits for a message box, closes it, and returns its text.
+    /// Waits for a message box, closes it, and returns its text. Of several open boxes it closes the newest, the one
+    /// on top, whose modal loop must end before those under it can return.
     /// </summary>
     public static string DismissMessageBox()
     {
-        Form box = WaitForForm("MessageBoxForm");
+        Form box = WaitFor(() => OpenForms().LastOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated && f.Visible), "MessageBoxForm");
         return OnUi(box, () =>
         {
             FieldInfo textField = box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(f => f.Name == "msgbox_text");
