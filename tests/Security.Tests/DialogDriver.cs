@@ -202,11 +202,12 @@ public static class DialogDriver
     }
 
     /// <summary>
-    /// Waits for a message box, closes it, and returns its text.
+    /// Waits for a message box, closes it, and returns its text. Of several open boxes it closes the newest, the one
+    /// on top, whose modal loop must end before those under it can return.
     /// </summary>
     public static string DismissMessageBox()
     {
-        Form box = WaitForForm("MessageBoxForm");
+        Form box = WaitFor(() => OpenForms().LastOrDefault(f => f.GetType().Name == "MessageBoxForm" && !f.IsDisposed && f.IsHandleCreated && f.Visible), "MessageBoxForm");
         return OnUi(box, () =>
         {
             FieldInfo textField = box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(f => f.Name == "msgbox_text");
