@@ -140,6 +140,10 @@ public class DialogTests : IDisposable
         DialogDriver.WaitForStatus(wizard, "Pushed");
         DialogDriver.Click(wizard, "buttonCancel");
         DialogDriver.WaitForStatus(wizard, "Cancelled.");
+        // Both lines are shown: the box is two lines tall and the panel below it does not cover the newest one.
+        TextBox status = DialogDriver.Control<TextBox>(wizard, "statusUpdate");
+        Panel panel = DialogDriver.Control<Panel>(wizard, "controlPanel");
+        Assert.True(DialogDriver.OnUi(wizard, () => status.Height >= 2 * status.Font.Height && panel.Top >= status.Bottom));
         DialogDriver.Click(wizard, "buttonCancel");
 
         ShowResult shown = result();

@@ -69,6 +69,11 @@ namespace Valnovan.Gui {
         /// after that.
         /// </summary>
         private int statusUpdateNontextHeight = -1;     // This represents how much non-text vertical space is in the controlStatusUpdate (with padding etc.).
+        /// <summary>
+        /// The status box height this layout last set, starting at the designer's 0. Mono reports an empty box with a line's
+        /// height, and the panel moves by the difference, so it is kept here rather than read back from the box.
+        /// </summary>
+        private int statusUpdateHeight = 0;
 
         // Constants for readability.
         const string PropertyName_Control_Visible = "Visible";
@@ -412,19 +417,19 @@ namespace Valnovan.Gui {
                 if (statusUpdateNontextHeight == -1) {
                     statusUpdateNontextHeight = (statusUpdate.Font.Height / 2) + 2;    //  Seems to be how much vertical space is being used up that does not display text.
                 }
-                int sizeExpandControl = statusUpdate.Height - statusUpdateNontextHeight;
+                int sizeExpandControl = statusUpdateHeight - statusUpdateNontextHeight;
                 // Grow the status update box to accommodate long messages, up to three lines.
                 if (!string.IsNullOrEmpty(statusUpdate.Text) && (sizeMeasureString.Height > sizeExpandControl) && sizeExpandControl < statusUpdate.Font.Height * 3) {
                     // The new height is the measured text height plus the non-text allowance, and
                     // the difference is later applied to the panel.
                     newStatusHeight = (int)sizeMeasureString.Height + statusUpdateNontextHeight;
-                    statusHeightDifference = newStatusHeight - statusUpdate.Height;
-                    statusUpdate.Height = newStatusHeight;
+                    statusHeightDifference = newStatusHeight - statusUpdateHeight;
+                    statusUpdate.Height = statusUpdateHeight = newStatusHeight;
                 } else if (string.IsNullOrEmpty(statusUpdate.Text)) {
                     // Empty text collapses the box to zero and moves the panel up by the box's old
                     // height.
-                    statusHeightDifference = 0 - statusUpdate.Height;
-                    statusUpdate.Height = 0;
+                    statusHeightDifference = 0 - statusUpdateHeight;
+                    statusUpdate.Height = statusUpdateHeight = 0;
                 }
             }
             // Moving the caret to the end scrolls the newest line into view when the text is
@@ -530,10 +535,6 @@ namespace Valnovan.Gui {
         }
 
         /// <summary>
-        /// Demands full trust of every caller up the stack before this override runs.
-        /// </summary>
-        [System.Security.Permissions.PermissionSetAttribute(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
-        /// <summary>
         /// Mono writes every binding back whenever it validates, .NET only the values the user changed: the controls
         /// write back only while the transaction waits for a request, and not once the form closes.
         /// </summary>
@@ -545,6 +546,10 @@ namespace Valnovan.Gui {
             }
         }
 
+        /// <summary>
+        /// Demands full trust of every caller up the stack before this override runs.
+        /// </summary>
+        [System.Security.Permissions.PermissionSetAttribute(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
         protected override void WndProc(ref Message windowMessage) {
             const int WM_CLOSE = 0x0010;
             bool isIntercepted = false;
