@@ -1322,7 +1322,7 @@ namespace Valnovan
                                                     abort = true;
                                                 }
                                             }
-                                            else
+                                            else if (this.NonResultFailure != null)
                                             {
                                                 this.NonResultFailure(authStatusResult2.error);
                                             }

@@ -168,6 +168,8 @@ namespace Valnovan
         {
             get
             {
+                // By the size of the difference, whichever clock is ahead.
+                TimeSpan differential = this.differential.Duration();
                 string diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.", differential);
                 if (differential.TotalSeconds < 60)
                     diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.{1} seconds.", differential.Seconds, differential.Milliseconds);

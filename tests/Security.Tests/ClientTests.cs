@@ -47,10 +47,11 @@ public class ClientTests
         }
     }
 
-    // Job 1: a service clock 1 h off is accepted (signed calls go on); over 12 h raises TimeSynchronizationException.
+    // Job 1: a service clock 1 h off is accepted (signed calls go on); over 12 h either way raises TimeSynchronizationException.
     [Theory]
     [InlineData(3600, true)]
     [InlineData(13 * 3600, false)]
+    [InlineData(-13 * 3600, false)]
     public void ClockSkewIsKeptUpToTwelveHours(long offsetSeconds, bool usable)
     {
         using (var skewed = new ServiceFixture(offsetSeconds))
@@ -67,7 +68,8 @@ public class ClientTests
                 }
                 else
                 {
-                    Assert.Throws<TimeSynchronizationException>(() => client.IsServiceLicensed());
+                    // Whichever clock is ahead, the message gives the size of the difference.
+                    Assert.Matches(@"differential is 1[23] hours, \d+ minutes, \d+\.\d+ seconds\.", Assert.Throws<TimeSynchronizationException>(() => client.IsServiceLicensed()).Message);
                 }
             }
         }

@@ -330,4 +330,22 @@ public sealed class TransactionTests : IDisposable
         Assert.Null(transaction.failureException);
         transaction.Dispose();
     }
+
+    [Fact]
+    public void ServiceLostWhilePollingThePolicyKeepsTryingOnReturnsToWaitingWithoutASubscriber()
+    {
+        var none = Authentication.CommunicationFailurePolicy_ByType.FailPoint.None;
+        var keepTrying = new Authentication.CommunicationFailurePolicy_ByType(Authentication.CommunicationFailurePolicy_ByType.FailPoint.Any, none, none, none);
+        var stopping = new ServiceFixture();
+        var transaction = this.Create("erin", keepTrying, stopping.port);
+        GetCapabilities(transaction);
+        transaction.StartAuthentication();
+        Assert.True(Until(transaction, () => transaction.authenticationResult.statusType == Status.Pushed));
+
+        stopping.Dispose();
+
+        Assert.True(Until(transaction, () => transaction.state == State.WaitingForAuthenticationRequest, 30));
+        Assert.Null(transaction.failureException);
+        transaction.Dispose();
+    }
 }
