@@ -14,7 +14,7 @@ static class Program
         string command = args.Length > 0 ? args[0] : null;
         if (command == "wizard" && args.Length >= 5)
         {
-            var configuration = new Configuration { host = args[2], iKey = args[3], sKey = args[4], agentString = ClientBaseConfiguration.CreateAgentStringProductVersion("example") };
+            var configuration = new Configuration { host = args[2], iKey = args[3], sKey = args[4], agentString = ClientBaseConfiguration.CreateAgentStringProductVersion("example"), displayMode = GuiDisplayMode.Always };
             if (args.Length > 5)
             {
                 configuration.connectViaPort = int.Parse(args[5]);

@@ -49,7 +49,7 @@ public class EpicTests : IDisposable
     /// </summary>
     private MileZo.Configuration Settings(Action<MileZo.Configuration> change = null)
     {
-        var settings = new MileZo.Configuration { host = "localhost", connectViaPort = this.service.port, iKey = ServiceFixture.IKey, sKey = ServiceFixture.SKey };
+        var settings = new MileZo.Configuration { host = "localhost", connectViaPort = this.service.port, iKey = ServiceFixture.IKey, sKey = ServiceFixture.SKey, displayMode = Valnovan.Gui.GuiDisplayMode.Always };
         change?.Invoke(settings);
         Reg.SerializeObject(settings, MachineKey, new MileZo.Configuration());
         return settings;

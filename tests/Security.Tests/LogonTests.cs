@@ -34,7 +34,7 @@ public class LogonTests : IDisposable
     /// </summary>
     private Configuration WriteSettings(bool failOpen, Action<Configuration> change = null)
     {
-        var settings = new Configuration { host = "localhost", connectViaPort = this.service.port, iKey = ServiceFixture.IKey, sKey = ServiceFixture.SKey, autoPush = true };
+        var settings = new Configuration { host = "localhost", connectViaPort = this.service.port, iKey = ServiceFixture.IKey, sKey = ServiceFixture.SKey, autoPush = true, displayMode = Valnovan.Gui.GuiDisplayMode.Always };
         settings.failPolicy = failOpen ? Authentication.FailOpen : Authentication.FailSecure;
         change?.Invoke(settings);
         ValnovanUtil.Serialization.Registry.SerializeObject(settings, MachineKey);

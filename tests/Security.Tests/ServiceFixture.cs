@@ -76,6 +76,8 @@ public sealed class ServiceFixture : IDisposable
         configuration.iKey = iKey;
         configuration.sKey = sKey;
         configuration.agentString = "Tests";
+        // WPF does not run here: the compatible (WinForms) dialog, as a program on Mono chooses.
+        configuration.displayMode = Valnovan.Gui.GuiDisplayMode.Always;
         return configuration;
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 using EpicUtil = ValnovanUtil;
 
 namespace Valnovan.Gui
@@ -206,6 +207,12 @@ namespace Valnovan.Gui
                     return returnValue;
                 }
 
+                // The default GUI is the WPF wizard; GuiDisplayMode.Always chooses the compatible (WinForms) one.
+                if (newConfiguration.displayMode != GuiDisplayMode.Always)
+                {
+                    return ShowWpf(parentWindowHandle, newConfiguration, dc, usernameOrDN, newSourceIp, newPushInfo, newServiceTrustToken, issuer);
+                }
+
                 ValnovanUtil.Logger.globalLogger.WriteLine("Using compatible GUI", LogLevel.VERYVERBOSE);
 
                 // Create a new one-time-execution Forms instance
@@ -277,6 +284,35 @@ namespace Valnovan.Gui
 
             }
             return returnValue;
+        }
+
+        /// <summary>
+        /// Shows the WPF wizard modally, owned by the parent window where a handle is given, and returns its result.
+        /// A method of its own, so that the compatible GUI never makes the runtime load a WPF assembly.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static ShowResult ShowWpf(IntPtr parentWindowHandle, Configuration newConfiguration, Authentication.Client dc, string usernameOrDN, Authentication.ClientIpSource newSourceIp, Authentication.PushParameters newPushInfo, string newServiceTrustToken, string issuer)
+        {
+            ValnovanUtil.Logger.globalLogger.WriteLine("Using WPF GUI", LogLevel.VERYVERBOSE);
+
+            // The using block disposes the window's data model after it has closed
+            using (AuthenticationWizardWpf wizardWindow = new AuthenticationWizardWpf(newConfiguration, dc, Authentication.UserIdentity.CreateUsername(usernameOrDN), newSourceIp, newPushInfo, newServiceTrustToken, issuer))
+            {
+                if (parentWindowHandle != IntPtr.Zero)
+                {
+                    new System.Windows.Interop.WindowInteropHelper(wizardWindow).Owner = parentWindowHandle;
+                }
+
+                Exception lastException = ValnovanUtil.DoNothrow(() =>
+                {
+                    wizardWindow.ShowDialog();
+                });
+                if (lastException != null)
+                {
+                    ValnovanUtil.Logger.globalLogger.WriteException(lastException, "Calling ShowDialog");
+                }
+                return new ShowResult(wizardWindow.dataModel, lastException);
+            }
         }
     }
 }
