@@ -126,7 +126,8 @@ public sealed class TransactionTests : IDisposable
 
         Assert.True(Wait(transaction, 10));
 
-        Assert.Equal(State.Done, transaction.state);
+        // Wait returns once the result is no longer in progress; the worker reports Done just after.
+        Assert.True(Until(transaction, () => transaction.state == State.Done));
         Assert.True(transaction.authenticationResult.allow);
         Assert.Equal("Calling Answered Allow", string.Join(" ", transaction.authenticationStatusUpdates.Select(update => update.statusType).Distinct()));
         transaction.Dispose();
