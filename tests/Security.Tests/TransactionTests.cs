@@ -23,6 +23,11 @@ public sealed class TransactionTests : IDisposable
     private readonly ServiceFixture service;
     private readonly List<Authentication.Client> clients = new List<Authentication.Client>();
 
+    /// <summary>A failure policy that keeps on trying at every failure point.</summary>
+    private static readonly Authentication.CommunicationFailurePolicy_ByType KeepTrying = new Authentication.CommunicationFailurePolicy_ByType(
+        Authentication.CommunicationFailurePolicy_ByType.FailPoint.Any, Authentication.CommunicationFailurePolicy_ByType.FailPoint.None,
+        Authentication.CommunicationFailurePolicy_ByType.FailPoint.None, Authentication.CommunicationFailurePolicy_ByType.FailPoint.None);
+
     public TransactionTests(ServiceFixture service)
     {
         this.service = service;
@@ -319,9 +324,7 @@ public sealed class TransactionTests : IDisposable
     [Fact]
     public void FailureThePolicyKeepsTryingOnReturnsToWaitingWithoutASubscriber()
     {
-        var none = Authentication.CommunicationFailurePolicy_ByType.FailPoint.None;
-        var keepTrying = new Authentication.CommunicationFailurePolicy_ByType(Authentication.CommunicationFailurePolicy_ByType.FailPoint.Any, none, none, none);
-        var transaction = this.Create("bob", keepTrying);
+        var transaction = this.Create("bob", KeepTrying);
         transaction.StartGetCapabilities();
         Assert.True(Until(transaction, () => transaction.state == State.WaitingForAuthenticationRequest));
 
@@ -335,10 +338,8 @@ public sealed class TransactionTests : IDisposable
     [Fact]
     public void ServiceLostWhilePollingThePolicyKeepsTryingOnReturnsToWaitingWithoutASubscriber()
     {
-        var none = Authentication.CommunicationFailurePolicy_ByType.FailPoint.None;
-        var keepTrying = new Authentication.CommunicationFailurePolicy_ByType(Authentication.CommunicationFailurePolicy_ByType.FailPoint.Any, none, none, none);
         var stopping = new ServiceFixture();
-        var transaction = this.Create("erin", keepTrying, stopping.port);
+        var transaction = this.Create("erin", KeepTrying, stopping.port);
         GetCapabilities(transaction);
         transaction.StartAuthentication();
         Assert.True(Until(transaction, () => transaction.authenticationResult.statusType == Status.Pushed));
