@@ -397,12 +397,21 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
                 originalProtocol,
                 clientIpAddress == null
             );
+            // Mono's HttpWebRequest resumes its own awaits on the caller's SynchronizationContext, which a UI thread
+            // waiting below never runs: start the request without one.
+            SynchronizationContext callerContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             requestReader.StartRequest();
+            SynchronizationContext.SetSynchronizationContext(callerContext);
 
             if (timeoutOverride != NoTimeoutOverride) {
                 responseTimeout = timeoutOverride;
             }
             waitReason = requestReader.WaitForCompletion((int)responseTimeout);
+            // Mono, unlike .NET Framework, also applies serverRequest.Timeout to this asynchronous request: the same timeout.
+            if (requestReader.failureException is WebException && ((WebException)requestReader.failureException).Status == WebExceptionStatus.Timeout) {
+                waitReason = AsynchronousRequestReader.WaitCompleteReason.TimeOut;
+            }
         }
 
         if (waitReason == AsynchronousRequestReader.WaitCompleteReason.RequestDone) {

@@ -328,6 +328,36 @@ public class ClientTests
         }
     }
 
+    // A call made on a UI thread, whose context runs nothing while the thread waits for the answer, completes all the same.
+    [Fact]
+    public void CallOnAWaitingUiThreadCompletes()
+    {
+        using (var own = new ServiceFixture()) // a port not yet connected to: the call opens the connection
+        using (var client = new Client())
+        {
+            var configuration = own.CreateConfiguration();
+            configuration.totalTimeout = 5000;
+            client.Initialize(configuration);
+            var testContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WaitingUiThreadContext());
+            try
+            {
+                Assert.True(client.IsServiceAvailable());
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(testContext);
+            }
+        }
+    }
+
+    private sealed class WaitingUiThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+        }
+    }
+
     // An empty username is refused before any call, by each job that takes one.
     [Fact]
     public void EmptyUsernameIsRefused()
