@@ -99,6 +99,7 @@ public class DialogTests : IDisposable
         Form wizard = WaitForWizard();
         ComboBox devices = DialogDriver.Control<ComboBox>(wizard, "guiSelectedDevice");
         RadioButton byPasscode = DialogDriver.Control<RadioButton>(wizard, "factorRadioPasscode");
+        Assert.Equal(0, DialogDriver.OnUi(wizard, () => devices.SelectedIndex));
         DialogDriver.Set(wizard, () => devices.SelectedIndex = 1);
         DialogDriver.Set(wizard, () => byPasscode.Checked = true);
         DialogDriver.Set(wizard, () => DialogDriver.Control<TextBox>(wizard, "passcode").Text = "000000");

@@ -169,7 +169,10 @@ namespace Valnovan.Gui {
 
             // Binds the combo's selection to the model's selectedDevice. DataSource is set first
             // so the selected device is an item of the list.
-            guiSelectedDevice.DataBindings.Add(PropertyName_ComboBox_SelectedItem, dataModel, "selectedDevice");
+            Binding selectedDeviceBinding = guiSelectedDevice.DataBindings.Add(PropertyName_ComboBox_SelectedItem, dataModel, "selectedDevice");
+            // Mono clears the combo's selection when a second device joins the list, and the model's
+            // selectedDevice, already the first device, raises no change: the combo reads it again.
+            dataModel.selectableDevicesBindingList.ListChanged += (sender, args) => selectedDeviceBinding.ReadValue();
             // Force update on click.
             guiSelectedDevice.SelectedValueChanged += (sender, args) => {
                 // Writing and then reading each binding pushes the new selection into the model at
