@@ -551,6 +551,8 @@ namespace Valnovan.Gui
                         // 10011: Avoid handling the done state twice.
                         return;
                     }
+                    // Set before an error box shows: its modal loop runs the next queued state event.
+                    enteredDoneState = true;
 
                     if (!wizardDataModel.transaction.gotCapabilities)
                     {
@@ -613,8 +615,6 @@ namespace Valnovan.Gui
 
                     /* Final cleanup, close the wizard after a configured period. */
                     StartCloseTimer();
-
-                    enteredDoneState = true;
                 }
             }
 
