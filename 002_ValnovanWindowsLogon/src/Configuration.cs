@@ -152,11 +152,20 @@ namespace Valnovan.WindowsLogon
     /// Specify whether to keep the new GUI on old Windows clients instead of the compatible GUI (optional).
     /// </summary>
     [DataMember]
-    [Util.Serialization.Registry.DataMemberBool(ValueName = "GuiUseCompatibleGuiOnOldWindowsClient")]
     public virtual bool useNewGuiOnOldWindowsClient
     {
       get { return property_useNewGuiOnOldWindowsClient; }
       set { SetOrThrowIfReadOnly(ref property_useNewGuiOnOldWindowsClient, value); }
+    }
+
+    /// <summary>
+    /// The registry value asks for the compatible GUI on old Windows clients: the opposite of <see cref="useNewGuiOnOldWindowsClient"/>.
+    /// </summary>
+    [Util.Serialization.Registry.DataMemberBool(ValueName = "GuiUseCompatibleGuiOnOldWindowsClient")]
+    bool useCompatibleGuiOnOldWindowsClient
+    {
+      get { return !useNewGuiOnOldWindowsClient; }
+      set { useNewGuiOnOldWindowsClient = !value; }
     }
     #endregion
 

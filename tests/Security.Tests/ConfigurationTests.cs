@@ -207,13 +207,14 @@ public class ConfigurationTests : IDisposable
     public void PolicyKeyOverridesTheMachineKey()
     {
         string machineKey = this.root + @"\Machine", policyKey = this.root + @"\Policies";
-        var machine = new Valnovan.WindowsLogon.Configuration { host = "machine.example", iKey = "MACHINEIKEY", sKey = "machine secret", autoPush = true, rdpOnly = true, failPolicy = Custom() };
+        var machine = new Valnovan.WindowsLogon.Configuration { host = "machine.example", iKey = "MACHINEIKEY", sKey = "machine secret", autoPush = true, rdpOnly = true, useNewGuiOnOldWindowsClient = true, failPolicy = Custom() };
         Reg.SerializeObject(machine, machineKey);
         using (var key = Open(policyKey))
         {
             key.SetValue("Host", "policy.example");
             key.SetValue("AutoPush", 0, RegistryValueKind.DWord);
             key.SetValue("GuiDisplayMode", "sometimes");
+            key.SetValue("GuiUseCompatibleGuiOnOldWindowsClient", 1, RegistryValueKind.DWord);
             using (var deny = key.CreateSubKey("FailClosed"))
             {
                 deny.SetValue("Timeout", 1, RegistryValueKind.DWord);
@@ -231,6 +232,7 @@ public class ConfigurationTests : IDisposable
         Assert.Equal("machine secret", config.sKey);
         Assert.False(config.autoPush);
         Assert.True(config.rdpOnly);
+        Assert.False(config.useNewGuiOnOldWindowsClient);
         var expectedPolicy = Custom();
         expectedPolicy.authenticateFailureAccessPolicyDeny |= FailPoint.Timeout;
         Assert.Equal(expectedPolicy, config.failPolicy);
