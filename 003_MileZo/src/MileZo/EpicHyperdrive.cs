@@ -233,6 +233,7 @@ namespace MileZo
                     if(string.IsNullOrWhiteSpace(assertionBlockEl)) {
                         errorDetail = string.Format("Valnovan is not configured for Epic Hyperdrive. Contact your system administrator for assistance.");
                         errorMessage = GetEpicErrorMessage(EpicErrorMessageType.Generic, errorDetail);
+                        resultInfo.Clear(); // not validated without the assertion
                         throw new PerformActionValidationException(errorMessage, errorDetail);
                     }
                     resultInfo[InfoKey_SAMLToken] = assertionBlockEl;   
