@@ -233,7 +233,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
         Uri endpointUri = null;
 
         string dateString = null;
-        string parameterString = null;
+        string parameterString = "";
         string paramListString = null;
         string authstring = null;
         byte[] parameterBytes = null;
@@ -457,6 +457,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
         } else if (requestReader.serverResponse != null) {
             requestReader.serverResponse.Close();
         }
+        serverRequest.Abort();
 
         throw new TimeoutException("Timeout waiting for HttpWebRequest to complete");
     }
@@ -641,7 +642,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
                 if (valnovanTimeOffset.TotalMilliseconds < 0) {
                     serviceTimeOffsetSign = "-";
                 }
-                ValnovanUtil.Logger.globalLogger.WriteLine("Client:valnovan time differential is {0}{1} hours {2} minutes {3}.{4} seconds", serviceTimeOffsetSign, valnovanTimeOffset.Hours, valnovanTimeOffset.Minutes, valnovanTimeOffset.Seconds, Math.Abs(valnovanTimeOffset.Milliseconds));
+                ValnovanUtil.Logger.globalLogger.WriteLine("Client:valnovan time differential is {0}{1} hours {2} minutes {3}.{4:000} seconds", serviceTimeOffsetSign, valnovanTimeOffset.Hours, valnovanTimeOffset.Minutes, valnovanTimeOffset.Seconds, Math.Abs(valnovanTimeOffset.Milliseconds));
                 return;
             } else {
                 throw new TimeSynchronizationException(localTimeBefore, localTimeBeforePlusValnovanWebRequestTime, serviceTime);
@@ -947,6 +948,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
             } catch (Exception e) {
                 ValnovanUtil.Logger.globalLogger.WriteException(e);
                 failureException = e;
+                responseDone.Set();
             }
         }
 
@@ -1083,7 +1085,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
 
         private void StoreExceptionIfNotCancellation(Exception errorException) {
             WebException actualException = errorException as WebException;
-            bool notCancellation = false;
+            bool notCancellation = true;
             if (actualException != null) {
                 notCancellation = actualException.Status != WebExceptionStatus.RequestCanceled;
             }

@@ -143,9 +143,9 @@ namespace Valnovan
 
             string osSuites = ValnovanUtil.GetFlagsDescription(osVersion.wSuiteMask);
 
-            string thisAssemblyVersionInfo = string.Format("{0}.{1}.{2}.{3}", thisAssemblyLongVersion.FileMajorPart, thisAssemblyLongVersion.FileMinorPart, thisAssemblyLongVersion.FilePrivatePart, thisAssemblyLongVersion.FileBuildPart);
-            string callerAssemblyVersionInfo = string.Format("{0}.{1}.{2}.{3}", callerAssemblyLongVersion.FileMajorPart, callerAssemblyLongVersion.FileMinorPart, callerAssemblyLongVersion.FilePrivatePart, callerAssemblyLongVersion.FileBuildPart);
-            string hostExeVersionInfo = string.Format("{0}.{1}.{2}.{3}", hostExeLongVersion.FileMajorPart, hostExeLongVersion.FileMinorPart, hostExeLongVersion.FilePrivatePart, hostExeLongVersion.FileBuildPart);
+            string thisAssemblyVersionInfo = string.Format("{0}.{1}.{2}.{3}", thisAssemblyLongVersion.FileMajorPart, thisAssemblyLongVersion.FileMinorPart, thisAssemblyLongVersion.FileBuildPart, thisAssemblyLongVersion.FilePrivatePart);
+            string callerAssemblyVersionInfo = string.Format("{0}.{1}.{2}.{3}", callerAssemblyLongVersion.FileMajorPart, callerAssemblyLongVersion.FileMinorPart, callerAssemblyLongVersion.FileBuildPart, callerAssemblyLongVersion.FilePrivatePart);
+            string hostExeVersionInfo = string.Format("{0}.{1}.{2}.{3}", hostExeLongVersion.FileMajorPart, hostExeLongVersion.FileMinorPart, hostExeLongVersion.FileBuildPart, hostExeLongVersion.FilePrivatePart);
             string osVersionInfo = string.Format("{0}.{1}.{2} {3} {4}:{5}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, osProcessBitness, osProductType, osSuites);
 
             return string.Format("{0}/Client {1} Integration {2} Host {3} OS {4}", agentId, thisAssemblyVersionInfo, callerAssemblyVersionInfo, hostExeVersionInfo, osVersionInfo);

@@ -172,11 +172,11 @@ namespace Valnovan
                 TimeSpan differential = this.differential.Duration();
                 string diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.", differential);
                 if (differential.TotalSeconds < 60)
-                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.{1} seconds.", differential.Seconds, differential.Milliseconds);
+                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.{1:000} seconds.", differential.Seconds, differential.Milliseconds);
                 else if (differential.TotalMinutes < 60)
-                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} minutes, {1}.{2} seconds.", differential.Minutes, differential.Seconds, differential.Milliseconds);
+                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} minutes, {1}.{2:000} seconds.", differential.Minutes, differential.Seconds, differential.Milliseconds);
                 else if (differential.TotalDays < 1)
-                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} hours, {1} minutes, {2}.{3} seconds.", differential.Hours, differential.Minutes, differential.Seconds, differential.Milliseconds);
+                    diffString = string.Format("Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} hours, {1} minutes, {2}.{3:000} seconds.", differential.Hours, differential.Minutes, differential.Seconds, differential.Milliseconds);
                 return string.Format("{0}  Client UTC time was {1}, service UTC time at client time was {2}, and service time in response was {3}.", diffString, clientTime, serviceTimeAtClientTime, serviceTimeInResponse);
 
             }
@@ -193,7 +193,7 @@ namespace Valnovan
             clientTime = newClientTime;
             serviceTimeAtClientTime = newServiceTimeAtClientTime;
             serviceTimeInResponse = newServiceTimeInResponse;
-            differential = newServiceTimeAtClientTime.Subtract(clientTime);
+            differential = clientTime.Subtract(newServiceTimeAtClientTime);
         }
 
         /// <summary>
@@ -297,17 +297,18 @@ namespace Valnovan
             HttpWebResponse response = (HttpWebResponse)requestSent.GetResponse();
             this.responseServerStatusCode = response.StatusCode;
             this.responseServerStatusCodeDescription = response.StatusDescription;
-            this.responseTextEncoding = Encoding.GetEncoding(response.ContentEncoding);
+            this.responseTextEncoding = Encoding.GetEncoding(response.CharacterSet);
 
-            stream = response.GetResponseStream();
+            stream = new MemoryStream(); // a network stream has no Length and cannot Seek
+            response.GetResponseStream().CopyTo(stream);
             if (stream.Length > 0)
             {
                 stream.Seek(0, SeekOrigin.Begin); // Reset the position to start of the stream (from:  http://stackoverflow.com/questions/1359948/why-does-request-getrequeststream-functions-return-empty-stream-but-not-null)
                 responsePayload = new byte[stream.Length];
                 stream.Read(responsePayload, 0, responsePayload.Length);
-                if ((response.ContentEncoding != null) && (stream.Length > 0))
+                if ((response.CharacterSet != null) && (stream.Length > 0))
                 {
-                    this.responseTextEncoding = Encoding.GetEncoding(response.ContentEncoding);
+                    this.responseTextEncoding = Encoding.GetEncoding(response.CharacterSet);
                     responseText = responseTextEncoding.GetString(responsePayload);
                 }
             }

@@ -75,6 +75,15 @@ public class ClientTests
         }
     }
 
+    // The message gives the difference's milliseconds as the fraction of its seconds.
+    [Fact]
+    public void ClockSkewMessageGivesTheMilliseconds()
+    {
+        var clientTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var skew = new TimeSynchronizationException(clientTime, clientTime.AddHours(-13).AddMilliseconds(-5), clientTime.AddHours(-13));
+        Assert.Contains("differential is 13 hours, 0 minutes, 0.005 seconds.", skew.Message);
+    }
+
     // Job 2: the integration's keys are checked; a wrong secret key gives the service's FAIL, after the Client's 3 tries.
     [Fact]
     public void IsServiceLicensedChecksTheKeys()

@@ -84,6 +84,7 @@ namespace Valnovan.Gui
                 catch (Exception)
                 {
                     // Eat any exceptions as we are just trying to find an open port
+                    listener?.Close();
                     continue;
                 }
             }

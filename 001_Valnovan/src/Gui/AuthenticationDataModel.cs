@@ -171,7 +171,7 @@ namespace Valnovan.Gui
         {
             get
             {
-                return ((selectedDevice != null) && (showSmsPasscodePrompt && !selectedDevice.hasExpectedSmsPasscodeStartingNumber));
+                return ((selectedDevice != null) && (showSmsPasscodePrompt && selectedDevice.hasExpectedSmsPasscodeStartingNumber));
             }
         }
 

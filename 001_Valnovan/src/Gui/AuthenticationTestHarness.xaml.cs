@@ -170,9 +170,14 @@ namespace Valnovan.Gui
             set
             {
                 // The text box for this property uses the default update trigger, so this setter
-                // runs when the box loses focus, not on every keystroke. The config URI is rebuilt
-                // only when the helper reports a changed value, and the text must then parse as an
-                // absolute URI or the Uri constructor throws UriFormatException.
+                // runs when the box loses focus, not on every keystroke. A text that does not parse
+                // as an absolute URI throws UriFormatException before it is kept. The config URI is
+                // rebuilt only when the helper reports a changed value.
+                if(!string.IsNullOrEmpty(value))
+                {
+                    new Uri(value);
+                }
+
                 if(this.ChangePropertyFieldAndNotifyString(
                     this.PropertyChanged,
                     ref this.property_customEnrollmentPortalUrlString, value))
@@ -197,8 +202,13 @@ namespace Valnovan.Gui
             get { return this.property_customHelpUrlString; }
             set
             {
-                // Same rule as the enrollment URL: the config URI is rebuilt only on change, and
-                // the text must parse as an absolute URI.
+                // Same rule as the enrollment URL: the text must parse as an absolute URI before
+                // it is kept, and the config URI is rebuilt only on change.
+                if(!string.IsNullOrEmpty(value))
+                {
+                    new Uri(value);
+                }
+
                 if(this.ChangePropertyFieldAndNotifyString(
                     this.PropertyChanged, ref this.property_customHelpUrlString,
                     value))

@@ -155,6 +155,7 @@ namespace Valnovan.Gui
                 NativeWindow parentWindow = new NativeWindow();
                 parentWindow.AssignHandle(parentWindowHandle);
                 MessageBox.Show((parentWindowHandle != IntPtr.Zero) ? parentWindow : null, errorMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                parentWindow.ReleaseHandle();
 
                 return returnValue;
             }
