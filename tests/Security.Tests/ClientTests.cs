@@ -9,7 +9,7 @@ using Xunit;
 using static Valnovan.Authentication;
 
 /// <summary>
-/// Jobs 1 to 10: Authentication.Client (and the RawClient under it) against the service stand-in, as a program calls them.
+/// Authentication.Client (and the RawClient under it) against the service stand-in, as a program calls them.
 /// </summary>
 [Collection("service")]
 public class ClientTests
@@ -35,7 +35,7 @@ public class ClientTests
         return UserIdentity.CreateUsername(name);
     }
 
-    // Job 1: ping answers, with the service's time (UTC and local).
+    // Ping answers, with the service's time (UTC and local).
     [Fact]
     public void ServiceIsAvailableWithItsTime()
     {
@@ -47,7 +47,7 @@ public class ClientTests
         }
     }
 
-    // Job 1: a service clock 1 h off is accepted (signed calls go on); over 12 h either way raises TimeSynchronizationException.
+    // A service clock 1 h off is accepted (signed calls go on); over 12 h either way raises TimeSynchronizationException.
     [Theory]
     [InlineData(3600, true)]
     [InlineData(13 * 3600, false)]
@@ -84,7 +84,7 @@ public class ClientTests
         Assert.Contains("differential is 13 hours, 0 minutes, 0.005 seconds.", skew.Message);
     }
 
-    // Job 2: the integration's keys are checked; a wrong secret key gives the service's FAIL, after the Client's 3 tries.
+    // The integration's keys are checked; a wrong secret key gives the service's FAIL, after the Client's 3 tries.
     [Fact]
     public void IsServiceLicensedChecksTheKeys()
     {
@@ -106,7 +106,7 @@ public class ClientTests
         Assert.Equal(before + 3, refused());
     }
 
-    // Job 3: integration 001 has a logo (a 64x32 PNG), 002 has none.
+    // Integration 001 has a logo (a 64x32 PNG), 002 has none.
     [Theory]
     [InlineData(ServiceFixture.IKey, ServiceFixture.SKey, true)]
     [InlineData(ServiceFixture.IKeyNoLogo, ServiceFixture.SKeyNoLogo, false)]
@@ -124,7 +124,7 @@ public class ClientTests
         }
     }
 
-    // Job 4: an enrollment waits until its activation URL is opened, then succeeds; named and random users.
+    // An enrollment waits until its activation URL is opened, then succeeds; named and random users.
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -152,7 +152,7 @@ public class ClientTests
         }
     }
 
-    // Job 5: what preauth says of each kind of user, by the rules of knownUser / canAuthenticate / canBypassAuthentication.
+    // What preauth says of each kind of user, by the rules of knownUser / canAuthenticate / canBypassAuthentication.
     [Theory]
     [InlineData("bob", ServiceFixture.IKey, PreauthResult.KnownAndCanAuthenticate, true, true, 2)]
     [InlineData("nobody", ServiceFixture.IKey, PreauthResult.NotKnownAndAllowed, false, true, 0)]
@@ -181,7 +181,7 @@ public class ClientTests
         }
     }
 
-    // Job 6: SMS passcodes go to a device that can take them (then one logs in, once); a device without SMS gives the service's FAIL.
+    // SMS passcodes go to a device that can take them (then one logs in, once); a device without SMS gives the service's FAIL.
     [Fact]
     public void RequestSmsPasscodes()
     {
@@ -199,7 +199,7 @@ public class ClientTests
         }
     }
 
-    // Job 7: one call per factor, each user answering as the stand-in's data says.
+    // One call per factor, each user answering as the stand-in's data says.
     [Theory]
     [InlineData("alice", AuthenticationMethod.Push, "DPALICE0000000000001", null, true, AuthenticationStatus.Allow)]
     [InlineData("frank", AuthenticationMethod.Phone, "DPFRANK0000000000001", null, true, AuthenticationStatus.Allow)]
@@ -219,7 +219,7 @@ public class ClientTests
         }
     }
 
-    // Job 7: with an issuer, an allowed authentication carries a SAML response whose assertion names the user and the issuer.
+    // With an issuer, an allowed authentication carries a SAML response whose assertion names the user and the issuer.
     [Fact]
     public void AuthenticateWithIssuerReturnsSamlResponse()
     {
@@ -234,7 +234,7 @@ public class ClientTests
         }
     }
 
-    // Job 8: started, then polled until done: a push that is approved, a call that is denied.
+    // Started, then polled until done: a push that is approved, a call that is denied.
     [Theory]
     [InlineData("alice", AuthenticationMethod.Push, "DPALICE0000000000001", AuthenticationStatus.Pushed, true, AuthenticationStatus.Allow)]
     [InlineData("dave", AuthenticationMethod.Phone, "DPDAVE00000000000001", AuthenticationStatus.Calling, false, AuthenticationStatus.Deny)]
@@ -259,7 +259,7 @@ public class ClientTests
         }
     }
 
-    // Job 9: the NoThrow forms give the result, or the error instead of throwing it.
+    // The NoThrow forms give the result, or the error instead of throwing it.
     [Fact]
     public void NoThrowFormsReturnResultOrError()
     {
@@ -282,7 +282,7 @@ public class ClientTests
         }
     }
 
-    // Job 9: Cancel stops a call that waits on a push nobody answers; the NoThrow form says cancelled.
+    // Cancel stops a call that waits on a push nobody answers; the NoThrow form says cancelled.
     [Fact]
     public void CancelStopsACall()
     {
@@ -367,7 +367,7 @@ public class ClientTests
         }
     }
 
-    // An empty username is refused before any call, by each job that takes one.
+    // An empty username is refused before any call, by each method that takes one.
     [Fact]
     public void EmptyUsernameIsRefused()
     {
@@ -383,7 +383,7 @@ public class ClientTests
         }
     }
 
-    // Job 10: the username sent to the service, by valnovanUserNameFormat (domain translation returns its input here: no AD).
+    // The username sent to the service, by valnovanUserNameFormat (domain translation returns its input here: no AD).
     [Theory]
     [InlineData(ClientBaseConfiguration.ValnovanUsernameFormat.UsernameOnly, ClientBaseConfiguration.ValnovanUsernameDomainNameType.None, "CORP\\alice", null, "alice")]
     [InlineData(ClientBaseConfiguration.ValnovanUsernameFormat.SAM, ClientBaseConfiguration.ValnovanUsernameDomainNameType.NetBIOS, "alice", "CORP", "CORP\\alice")]

@@ -16,7 +16,7 @@ using Reg = ValnovanUtil.Serialization.Registry;
 using Gui = Valnovan.Gui;
 
 /// <summary>
-/// Jobs 12 and 13: the failure policy and the configuration classes of the three parts, saved to and read from the registry.
+/// The failure policy and the configuration classes of the three parts, saved to and read from the registry.
 /// </summary>
 public class ConfigurationTests : IDisposable
 {
@@ -108,7 +108,7 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
-    public void Job12_FailurePolicyDecidesAndIsSavedInTheConfiguration()
+    public void FailurePolicyDecidesAndIsSavedInTheConfiguration()
     {
         var failure = new WebException("down", WebExceptionStatus.ConnectFailure);
         Assert.True(FailOpen.GetCapabilitiesFailureAuthenticationResult(failure, "localhost", true));
@@ -135,7 +135,7 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
-    public void Job13_ConfigurationOfEachPartReadsBackEqual()
+    public void ConfigurationOfEachPartReadsBackEqual()
     {
         Gui.Configuration.UnitTest();
         Valnovan.WindowsLogon.Configuration.UnitTest();

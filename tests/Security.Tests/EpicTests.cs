@@ -11,7 +11,7 @@ using Xunit;
 using Reg = ValnovanUtil.Serialization.Registry;
 
 /// <summary>
-/// Job 20: the Epic Hyperdrive authentication device, called as the host calls it, with its settings in the keys it reads.
+/// The Epic Hyperdrive authentication device, called as the host calls it, with its settings in the keys it reads.
 /// </summary>
 [Collection("service")]
 public class EpicTests : IDisposable

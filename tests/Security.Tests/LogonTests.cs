@@ -6,7 +6,7 @@ using Valnovan.WindowsLogon;
 using Xunit;
 
 /// <summary>
-/// Jobs 18 and 19: LogonGui as the logon credential provider calls it. LogonGui reads only the plug-in's own keys,
+/// LogonGui as the logon credential provider calls it. LogonGui reads only the plug-in's own keys,
 /// so the tests write those (with the library's registry code) and delete them after each test.
 /// </summary>
 [Collection("service")]

@@ -15,7 +15,7 @@ using Status = Valnovan.Authentication.AuthenticationStatus;
 using Transaction = Valnovan.Authentication.AuthenticateTransaction;
 
 /// <summary>
-/// Job 11: one authentication transaction against the service stand-in, by Wait and by StartGetCapabilities / StartAuthentication.
+/// One authentication transaction against the service stand-in, by Wait and by StartGetCapabilities / StartAuthentication.
 /// </summary>
 [Collection("service")]
 public sealed class TransactionTests : IDisposable
