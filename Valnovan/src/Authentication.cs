@@ -14,7 +14,6 @@ using static ValnovanUtil;
 using static ValnovanUtil.Serialization;
 using static ValnovanUtil.Serialization.Registry;
 using OnDeserializedAttribute = System.Runtime.Serialization.OnDeserializedAttribute;
-using EpicUtil = ValnovanUtil;
 using static ValnovanUtil.Gui;
 
 

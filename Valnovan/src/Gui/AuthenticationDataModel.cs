@@ -1,4 +1,3 @@
-using EpicUtil = ValnovanUtil;
 using static ValnovanUtil.Gui;
 using static ValnovanUtil;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using EpicUtil = ValnovanUtil;
 
 namespace Valnovan.Gui
 {
@@ -27,8 +26,8 @@ namespace Valnovan.Gui
                 }
 
                 // Grab the active window handle using an API
-                EpicUtil.Gui.GuiThreadInfo guiInfo = EpicUtil.Gui.GuiThreadInfo.Create();
-                EpicUtil.Gui.GetCurrentWindowInfo(out guiInfo);
+                ValnovanUtil.Gui.GuiThreadInfo guiInfo = ValnovanUtil.Gui.GuiThreadInfo.Create();
+                ValnovanUtil.Gui.GetCurrentWindowInfo(out guiInfo);
 
                 // Show using the active window
                 returnValue = DoShow(guiInfo.activeWindowHandle, newConfiguration, null, null, packedUsername, newSourceIp, newPushInfo, newServiceTrustToken);
@@ -65,8 +64,8 @@ namespace Valnovan.Gui
                 }
 
                 // Grab the active window handle using an API
-                EpicUtil.Gui.GuiThreadInfo guiInfo = EpicUtil.Gui.GuiThreadInfo.Create();
-                EpicUtil.Gui.GetCurrentWindowInfo(out guiInfo);
+                ValnovanUtil.Gui.GuiThreadInfo guiInfo = ValnovanUtil.Gui.GuiThreadInfo.Create();
+                ValnovanUtil.Gui.GetCurrentWindowInfo(out guiInfo);
 
                 // Show using the active window
                 returnValue = DoShow(guiInfo.activeWindowHandle, newConfiguration, username, domainName, null, newSourceIp, newPushInfo, newServiceTrustToken);
@@ -198,7 +197,7 @@ namespace Valnovan.Gui
                     ValnovanUtil.Logger.globalLogger.WriteLine("Error:  {0}", errorMessage);
 
                     // Show the error to the user
-                    EpicUtil.Gui.ShowMessageBoxOverActiveWindow(
+                    ValnovanUtil.Gui.ShowMessageBoxOverActiveWindow(
                         errorMessage, "Error",
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Error,
@@ -225,7 +224,7 @@ namespace Valnovan.Gui
                     if (parentWindowHandle != System.IntPtr.Zero)
                     {
                         // Create a communication channel for the forms to get the right owner window
-                        parentWindowWrapper = new EpicUtil.Gui.FormsWindowHandleWrapper(parentWindowHandle);
+                        parentWindowWrapper = new ValnovanUtil.Gui.FormsWindowHandleWrapper(parentWindowHandle);
                     }
 
                     // If we have a parent window, display as a dialog, otherwise show standalone
@@ -269,7 +268,7 @@ namespace Valnovan.Gui
                 ValnovanUtil.Logger.globalLogger.WriteLine("Error:  {0}", errorMessage);
 
                 // Show the error to the user
-                EpicUtil.Gui.ShowMessageBoxOverActiveWindow(
+                ValnovanUtil.Gui.ShowMessageBoxOverActiveWindow(
                     errorMessage, "Error", MessageBoxButtons.OK,
                     MessageBoxIcon.Error, System.Windows.Forms.MessageBoxDefaultButton.Button1);
 

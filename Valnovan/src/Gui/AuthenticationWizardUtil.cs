@@ -8,8 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
-using MileZoBase = ValnovanUtil;
-using EpicUtil = ValnovanUtil;
 using static ValnovanUtil;
 using static Valnovan.Authentication;
 using System.Security.Policy;
@@ -455,13 +453,13 @@ namespace Valnovan.Gui
 
                 wasHandled = true;
             }
-            else if (messageId == EpicUtil.Gui.WM_ENDSESSION)
+            else if (messageId == ValnovanUtil.Gui.WM_ENDSESSION)
             {
                 ValnovanUtil.Logger.globalLogger.WriteLine("Received WM_ENDSESSION, cancelling", LogLevel.Verbose);
                 cancelAuthentication = true;
                 wasHandled = true;
             }
-            else if (messageId == EpicUtil.Gui.WM_QUIT)
+            else if (messageId == ValnovanUtil.Gui.WM_QUIT)
             {
                 // not documented, but Windows seems to be sending us this message so we should honor it by quting
                 ValnovanUtil.Logger.globalLogger.WriteLine("Received WM_QUIT, cancelling", LogLevel.Verbose);
@@ -524,8 +522,8 @@ namespace Valnovan.Gui
         /// </summary>
         protected virtual void CloseWindowForHardCancel()
         {
-            EpicUtil.Gui.GuiThreadInfo foregroundWindowInfo;
-            EpicUtil.Gui.GetCurrentWindowInfo(out foregroundWindowInfo);
+            ValnovanUtil.Gui.GuiThreadInfo foregroundWindowInfo;
+            ValnovanUtil.Gui.GetCurrentWindowInfo(out foregroundWindowInfo);
 
             if (foregroundWindowInfo.activeWindowHandle != wizardWindowForms.Handle)
             {

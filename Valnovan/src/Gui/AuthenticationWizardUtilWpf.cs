@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 
-using EpicUtil = ValnovanUtil;
 using static ValnovanUtil;
 
 namespace Valnovan.Gui
@@ -43,7 +42,7 @@ namespace Valnovan.Gui
         protected override void RegisterSessionNotification()
         {
             RemoteDesktop.WTSRegisterCurrentSessionNotification(wizardWindowWpf, WindowMessageHook);
-            wizardDataModel.windowHandle = EpicUtil.Gui.GetWindowHandle(wizardWindowWpf);
+            wizardDataModel.windowHandle = ValnovanUtil.Gui.GetWindowHandle(wizardWindowWpf);
         }
 
         protected override void CloseWindow()

@@ -10,9 +10,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 
 using static Valnovan.Authentication;
-using MileZoBase = ValnovanUtil;
 using static ValnovanUtil;
-using EpicUtil = ValnovanUtil;
 
 namespace Valnovan.Gui
 {
@@ -35,7 +33,7 @@ namespace Valnovan.Gui
 
             if (dataModel.guiConfiguration.debugGui && ValnovanUtil.Logger.globalLogger.LogLevel == LogLevel.Normal)
             {
-                EpicUtil.Gui.EnableWpfLogging(Path.Combine(Path.GetDirectoryName(ValnovanUtil.Logger.globalLogger.resolvedLogFilePathname), "ValnovanWpf.log"));
+                ValnovanUtil.Gui.EnableWpfLogging(Path.Combine(Path.GetDirectoryName(ValnovanUtil.Logger.globalLogger.resolvedLogFilePathname), "ValnovanWpf.log"));
             }
             
             dataModel.transaction.authenticationStatusUpdates.CollectionChanged += new NotifyCollectionChangedEventHandler(Transaction_AuthenticationStatusChanged);
