@@ -413,17 +413,17 @@ namespace Valnovan
                 var totalRetries = (noRetries == int.MaxValue) ? ((this.configuration.automaticRetryOnFailure)? (this.configuration.automaticRetryOnFailure_Count + 1): 1) : (noRetries + 1);
                 var returnVal = default(T);
                 Exception exception = ValnovanUtil.NotYetInitialized;
-                var exponentialBackoff = false;
-                var backedOff = false;
+                var stopRetrying = false;
+                var done = false;
                 var retryMethod = true;
 
-                for (; index < totalRetries && !backedOff && !exponentialBackoff && !this.lastCallCancelled; ++index)
+                for (; index < totalRetries && !done && !stopRetrying && !this.lastCallCancelled; ++index)
                 {
                     try
                     {
                         returnVal = apiCallToRetry();
                         exception = null;
-                        backedOff = true;
+                        done = true;
                     }
                     catch (Exception thrown)
                     {
@@ -432,12 +432,12 @@ namespace Valnovan
 
                         if (translateFailureToResult != null)
                         {
-                            backedOff = translateFailureToResult(thrown, ref returnVal, out retryMethod);
+                            done = translateFailureToResult(thrown, ref returnVal, out retryMethod);
                         }
 
-                        exponentialBackoff = !retryMethod;
+                        stopRetrying = !retryMethod;
 
-                        if (!backedOff && exception != null)
+                        if (!done && exception != null)
                         {
                             var exceptionWeb = exception as WebException;
 
@@ -445,7 +445,7 @@ namespace Valnovan
                             {
                                 if (exceptionWeb.Status == WebExceptionStatus.ConnectFailure)
                                 {
-                                    exponentialBackoff = true;
+                                    stopRetrying = true;
                                 }
                                 else
                                 {
@@ -453,7 +453,7 @@ namespace Valnovan
 
                                     if (httpWebResponse != null)
                                     {
-                                        exponentialBackoff = ((int)httpWebResponse.StatusCode >= 500);
+                                        stopRetrying = ((int)httpWebResponse.StatusCode >= 500);
                                     }
                                 }
                             }
@@ -461,7 +461,7 @@ namespace Valnovan
                     }
                 }
 
-                if (!backedOff && exception != null)
+                if (!done && exception != null)
                 {
                     ValnovanUtil.RethrowExceptionSameStackTrace(exception);
                 }
@@ -485,7 +485,7 @@ namespace Valnovan
         public class AuthenticateTransaction : GuiBase, IDisposable
         {
             Client property_parentClient;
-            ValnovanUtil.AbortableBackgroundWorker workerThread;
+            ValnovanUtil.AbortableBackgroundWorker worker;
             AuthenticateTransaction.State property_state;
 
             object internalLock = new object();
@@ -1004,7 +1004,7 @@ namespace Valnovan
                     lock (this.internalLock)
                     {
 
-                        return (this.cancellationEvent.WaitOne((int)0));
+                        return (this.cancellationEvent.WaitOne(0));
                     }
                 }
 
@@ -1102,11 +1102,11 @@ namespace Valnovan
                 this.submittedServiceTrustToken = storedTrustToken;
                 this.issuer = newIssuer;
                 this.property_parentClient = newParentClient;
-                this.workerThread = new AbortableBackgroundWorker();
-                this.workerThread.DoWork += new System.ComponentModel.DoWorkEventHandler(AuthenticationWorker);
-                this.workerThread.WorkerReportsProgress = true;
-                this.workerThread.WorkerSupportsCancellation = true;
-                this.workerThread.name = "Valnovan Authentication Worker";
+                this.worker = new AbortableBackgroundWorker();
+                this.worker.DoWork += new System.ComponentModel.DoWorkEventHandler(AuthenticationWorker);
+                this.worker.WorkerReportsProgress = true;
+                this.worker.WorkerSupportsCancellation = true;
+                this.worker.name = "Valnovan Authentication Worker";
             }
 
             ~AuthenticateTransaction()
@@ -1129,20 +1129,20 @@ namespace Valnovan
             /// </summary>
             private void Dispose(bool calledFromDispose)
             {
-                if (this.workerThread != null)
+                if (this.worker != null)
                 {
-                    if (this.workerThread.IsBusy)
+                    if (this.worker.IsBusy)
                     {
                         try
                         {
-                            this.workerThread.CancelAsync();
+                            this.worker.CancelAsync();
                             this.cancellationEvent.Set();
 
                             // give 3000 ms - otherwise, worker thread likely hung talking to valnovan
-                            if (!this.workerThread.workerThread.Join(3000))
+                            if (!this.worker.workerThread.Join(3000))
                             {
                                 // kill abruptly
-                                this.workerThread.Abort();
+                                this.worker.Abort();
                             }
 
                         }
@@ -1152,8 +1152,8 @@ namespace Valnovan
                         }
                     }
 
-                    this.workerThread.Dispose();
-                    this.workerThread = null;
+                    this.worker.Dispose();
+                    this.worker = null;
                 }
 
                 if (this.cancellationEvent != null)
@@ -1207,13 +1207,13 @@ namespace Valnovan
             private void AuthenticationWorker(Object sender, System.ComponentModel.DoWorkEventArgs args)
             {
                 bool abort = false;
-                bool socketOperationFailed = false;
+                bool stopPolling = false;
                 AuthenticateResult failureResult = null;
 
-                var cancelEventHandles = new WaitHandle[2];
+                var waitHandles = new WaitHandle[2];
 
-                cancelEventHandles[0] = this.startAuthenticationEvent;
-                cancelEventHandles[1] = this.cancellationEvent;
+                waitHandles[0] = this.startAuthenticationEvent;
+                waitHandles[1] = this.cancellationEvent;
 
                 try
                 {
@@ -1284,46 +1284,46 @@ namespace Valnovan
                         this.state = State.WaitingForAuthenticationRequest;
                         this.cancelDuringAuthentication = false;
 
-                        if (WaitHandle.WaitAny(cancelEventHandles) == 0)
+                        if (WaitHandle.WaitAny(waitHandles) == 0)
                         {
                             this.authenticationStatusUpdates.Clear();
 
                             this.state = State.Authenticating;
 
-                            var authStatusResult = this.parentClient.Authenticate_StartNoThrow(this.authUserIdentity, this.factor, this.authSourceIP, this.targetDeviceId, this.passcode, this.authPushInfo, this.issuer);
+                            var startResult = this.parentClient.Authenticate_StartNoThrow(this.authUserIdentity, this.factor, this.authSourceIP, this.targetDeviceId, this.passcode, this.authPushInfo, this.issuer);
 
-                            if (authStatusResult.succeeded)
+                            if (startResult.succeeded)
                             {
-                                this.transactionId = authStatusResult.result;
+                                this.transactionId = startResult.result;
 
-                                socketOperationFailed = false;
+                                stopPolling = false;
 
-                                while (!socketOperationFailed)
+                                while (!stopPolling)
                                 {
-                                    var authStatusResult2 = this.parentClient.Authenticate_WaitForStatusChangeNoThrow(this.transactionId);
+                                    var statusResult = this.parentClient.Authenticate_WaitForStatusChangeNoThrow(this.transactionId);
 
-                                    if (authStatusResult2.succeeded)
+                                    if (statusResult.succeeded)
                                     {
-                                        this.UpdateAuthenticationResult(authStatusResult2.result);
+                                        this.UpdateAuthenticationResult(statusResult.result);
                                     }
                                     else
                                     {
-                                        if (!authStatusResult2.cancelled)
+                                        if (!statusResult.cancelled)
                                         {
-                                            failureResult = this.parentClient.TranslateWaitforstatusFailureToAuthenticateResult(authStatusResult2.error);
+                                            failureResult = this.parentClient.TranslateWaitforstatusFailureToAuthenticateResult(statusResult.error);
 
                                             if (failureResult != null)
                                             {
                                                 this.UpdateAuthenticationResult(failureResult);
 
-                                                if (!(authStatusResult2.error is TimeoutException))
+                                                if (!(statusResult.error is TimeoutException))
                                                 {
                                                     abort = true;
                                                 }
                                             }
                                             else if (this.NonResultFailure != null)
                                             {
-                                                this.NonResultFailure(authStatusResult2.error);
+                                                this.NonResultFailure(statusResult.error);
                                             }
                                         }
                                         else
@@ -1331,20 +1331,20 @@ namespace Valnovan
                                             this.cancelDuringAuthentication = true;
                                         }
 
-                                        socketOperationFailed = true;
+                                        stopPolling = true;
                                     }
 
-                                    if (authStatusResult2.result != null)
+                                    if (statusResult.result != null)
                                     {
                                         // stop polling once allowed or no longer in progress
-                                        if (authStatusResult2.result.allow || 
-                                            !authStatusResult2.result.inProgress)
+                                        if (statusResult.result.allow || 
+                                            !statusResult.result.inProgress)
                                         {
-                                            socketOperationFailed = true;
+                                            stopPolling = true;
                                         }
                                     }
 
-                                    if (authStatusResult2.cancelled && this.cancelStopsCurrentAuthenticationBeforeDone)
+                                    if (statusResult.cancelled && this.cancelStopsCurrentAuthenticationBeforeDone)
                                     {
                                         // reset cancellation event, but set an authentication cancelled event into the fields
                                         this.cancellationEvent.Reset();
@@ -1356,9 +1356,9 @@ namespace Valnovan
                                     }
                                 }
                             }
-                            else if (!authStatusResult.cancelled)
+                            else if (!startResult.cancelled)
                             {
-                                failureResult = this.parentClient.TranslateWaitforstatusFailureToAuthenticateResult(authStatusResult.error);
+                                failureResult = this.parentClient.TranslateWaitforstatusFailureToAuthenticateResult(startResult.error);
 
                                 if (failureResult != null)
                                 {
@@ -1367,7 +1367,7 @@ namespace Valnovan
                                 }
                                 else if (this.NonResultFailure != null)
                                 {
-                                    this.NonResultFailure(authStatusResult.error);
+                                    this.NonResultFailure(startResult.error);
                                 }
                             }
                             else
@@ -1495,9 +1495,9 @@ namespace Valnovan
                     this.cancellationEvent.Set();
 
                     // Conservative since worker thread can hang and keeps object from shutting down
-                    if (this.workerThread.workerThread != null && !this.workerThread.workerThread.Join(200))
+                    if (this.worker.workerThread != null && !this.worker.workerThread.Join(200))
                     {
-                        this.workerThread.CancelAsync();
+                        this.worker.CancelAsync();
                     }
                 }
             }
@@ -1538,12 +1538,11 @@ namespace Valnovan
 
                 this.StartGetCapabilities();
 
-                var exitReason = waitCompleteEvent.WaitOne(timeout);
-                success = exitReason;
+                success = waitCompleteEvent.WaitOne(timeout);
 
                 this.PropertyChanged -= stateChangedEventHandler;
 
-                if (exitReason && this.state == State.WaitingForAuthenticationRequest)
+                if (success && this.state == State.WaitingForAuthenticationRequest)
                 {
                     waitCompleteEvent.Reset();
 
@@ -1600,13 +1599,13 @@ namespace Valnovan
                     {
                         this.failureException = ValnovanUtil.DoNothrow(() => { throw new InvalidOperationException("Transaction already cancelled"); });
                     }
-                    else if (this.workerThread.IsBusy)
+                    else if (this.worker.IsBusy)
                     {
                         this.failureException = ValnovanUtil.DoNothrow(() => { throw new InvalidOperationException("StartGetCapabilities has already been called"); });
                     }
                     else
                     {
-                        this.workerThread.RunWorkerAsync();
+                        this.worker.RunWorkerAsync();
                     }
                 }
             }
@@ -2434,7 +2433,7 @@ namespace Valnovan
         {
             [DataMember(IsRequired = true)]
             [ValnovanUtil.Serialization.Registry.DataMemberDwordAttribute(ValueName = "CommunicationFailurePolicy_ByType.Schema")]
-            int schemaVersion = 1;
+            int schemaVersion = CurrentSchemaVersion;
 
             [Flags]
             [DataContract]
@@ -2601,7 +2600,7 @@ namespace Valnovan
             /// <returns></returns>
             public bool GetCapabilitiesFailureAuthenticationResult(Exception failureException, string host, bool isInteractiveGui)
             {
-                var sayRight = false;
+                var permit = false;
 
                 if (failureException != null)
                 {
@@ -2610,17 +2609,17 @@ namespace Valnovan
                     // if its in the row of ones we're told to allow, allow
                     if (this.getCapabilitiesFailureAccessPolicyPermit.HasFlag(thisFailurePoint))
                     {
-                        sayRight = true;
+                        permit = true;
                     }
 
                     // but if its in the row of ones we're told to deny, we deny!
                     if (this.getCapabilitiesFailureAccessPolicyDeny.HasFlag(thisFailurePoint))
                     {
-                        sayRight = false;
+                        permit = false;
                     }
                 }
 
-                return (sayRight);
+                return (permit);
             }
 
             /// <summary>
@@ -2636,26 +2635,26 @@ namespace Valnovan
             public AuthenticationFailureAction AuthenticationFailureAuthenticationResult(Exception failureException, string host, bool isInteractiveGui)
             {
                 // deny without an exception; with one, keep trying unless a permit or deny flag matches
-                var sayRight = AuthenticationFailureAction.Deny;
+                var action = AuthenticationFailureAction.Deny;
 
                 if (failureException != null)
                 {
                     var thisFailurePoint = this.GetFailurePoint(failureException, host);
 
-                    sayRight = AuthenticationFailureAction.KeepTrying;
+                    action = AuthenticationFailureAction.KeepTrying;
 
                     if (this.authenticateFailureAccessPolicyPermit.HasFlag(thisFailurePoint))
                     {
-                        sayRight = AuthenticationFailureAction.Permit;
+                        action = AuthenticationFailureAction.Permit;
                     }
 
                     if (this.authenticateFailureAccessPolicyDeny.HasFlag(thisFailurePoint))
                     {
-                        sayRight = AuthenticationFailureAction.Deny;
+                        action = AuthenticationFailureAction.Deny;
                     }
                 }
 
-                return (sayRight);
+                return (action);
             }
             
 
@@ -2694,24 +2693,19 @@ namespace Valnovan
             /// <param name="defaults"></param>
             public CommunicationFailurePolicy ReadFromRegistry(RegistryKey sourceKey, CommunicationFailurePolicy_ByType defaults)
             {
-                var seenAny = false;
-                var authenticateFailurePolicyPermit = false;
-
-                authenticateFailurePolicyPermit = ValnovanUtil.SafeReadBoolean(sourceKey, CommunicationFailurePolicy_ByType.ValueName_AuthenticateFailurePolicyPermit, out seenAny);
+                var authenticateFailurePolicyPermit = ValnovanUtil.SafeReadBoolean(sourceKey, CommunicationFailurePolicy_ByType.ValueName_AuthenticateFailurePolicyPermit, out var seenAny);
 
                 if (seenAny)
                 {
                     if (authenticateFailurePolicyPermit)
                     {
-                        var newPolicy = (CommunicationFailurePolicy_ByType)Authentication.FailOpen;
                         this.SetEqualsTo((CommunicationFailurePolicy_ByType)Authentication.FailOpen);
-                        return (newPolicy);
+                        return (Authentication.FailOpen);
                     }
                     else
                     {
-                        var newPolicy = (CommunicationFailurePolicy_ByType)Authentication.FailSecure;
                         this.SetEqualsTo((CommunicationFailurePolicy_ByType)Authentication.FailSecure);
-                        return (newPolicy);
+                        return (Authentication.FailSecure);
                     }
                 }
                 else
@@ -2755,7 +2749,7 @@ namespace Valnovan
             /// <returns></returns>
             public object Clone()
             {
-                return ((CommunicationFailurePolicy_ByType)this.MemberwiseClone());
+                return (this.MemberwiseClone());
             }
 
             
