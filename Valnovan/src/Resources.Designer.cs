@@ -50,9 +50,9 @@ namespace Valnovan {
         /// <summary>
         ///   Looks up a localized string similar to the Manage Devices tooltip.
         /// </summary>
-        internal static string Error_DoesNotWork {
+        internal static string Tooltip_ManageDevices {
             get {
-                return ResourceManager.GetString("Error_DoesNotWork", resourceCulture);
+                return ResourceManager.GetString("Tooltip_ManageDevices", resourceCulture);
             }
         }
         

@@ -775,7 +775,7 @@ namespace Valnovan.Gui {
             this.buttonManageDevices.Size = new System.Drawing.Size(140, 31);
             this.buttonManageDevices.TabIndex = 11;
             this.buttonManageDevices.Text = "Manage Devices";
-            this.toolTip1.SetToolTip(this.buttonManageDevices, global::Valnovan.Resources.Error_DoesNotWork);
+            this.toolTip1.SetToolTip(this.buttonManageDevices, global::Valnovan.Resources.Tooltip_ManageDevices);
             this.buttonManageDevices.UseVisualStyleBackColor = false;
             this.buttonManageDevices.Click += new System.EventHandler(this.Click_ManageDevices);
             // 
