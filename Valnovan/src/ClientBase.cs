@@ -202,7 +202,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
     protected ResultType CallValnovanEndpoint<ResultType>(string endpointPath, ValnovanWebMethod webMethod, Dictionary<string, string> parameters = null, bool secureCall = true) {
         // no cancel
         bool cancelled = false;
-        return CallValnovanEndpoint<ResultType>(endpointPath, webMethod, out cancelled, parameters, secureCall, ClientBase<ConfigType>.NoTimeoutOverride);
+        return CallValnovanEndpoint<ResultType>(endpointPath, webMethod, out cancelled, parameters, secureCall, NoTimeoutOverride);
     }
 
 
@@ -596,7 +596,6 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
     /// </summary>
     protected void CheckUpdateServerTime(uint timeoutOverride = NoTimeoutOverride) {
         DateTime localTimeBefore = DateTime.UtcNow;
-        DateTime localTimeAfter = DateTime.UtcNow;
 
         DateTime serviceTime = DateTime.MinValue;
         TimeSpan timeDifference;
@@ -659,7 +658,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
         if (configuration == null)
             throw new InvalidOperationException("Object not initialized");
 
-        var methodResult = CallValnovanEndpoint<Authentication.ResultTime>("/auth/v2/ping", ValnovanWebMethod.Get, null, false, timeoutOverride);
+        var methodResult = CallValnovanEndpoint<Authentication.ResultTime>(Authentication.EndpointPath_Ping, ValnovanWebMethod.Get, null, false, timeoutOverride);
 
         // Preconditions:  We fulfilled the CallValnovanMethod() contract, and we weren't cancelled
         if (methodResult != null)
@@ -676,7 +675,7 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
         if (configuration == null)
             throw new InvalidOperationException("Object not initialized");
 
-        var methodResult = CallValnovanEndpoint<Authentication.ResultTime>("/auth/v2/ping", ValnovanWebMethod.Get, null, false, timeoutOverride);
+        var methodResult = CallValnovanEndpoint<Authentication.ResultTime>(Authentication.EndpointPath_Ping, ValnovanWebMethod.Get, null, false, timeoutOverride);
 
         // Preconditions:  We fulfilled the CallValnovanMethod() contract, and we weren't cancelled
         if (methodResult != null)
@@ -793,8 +792,8 @@ public abstract class ClientBase<ConfigType> : IDisposable where ConfigType : Cl
     private string ComputeHash(string data) {
         HMACSHA1 myhmacsha1 = new HMACSHA1(Encoding.UTF8.GetBytes(configuration.sKey));
         byte[] byteArray = Encoding.UTF8.GetBytes(data);
-        byte[] stream = myhmacsha1.ComputeHash(byteArray);
-        return BitConverter.ToString(myhmacsha1.Hash).Replace("-", "").ToLower();
+        byte[] hash = myhmacsha1.ComputeHash(byteArray);
+        return BitConverter.ToString(hash).Replace("-", "").ToLower();
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ namespace Valnovan
                 string decryptedSKey = property_sKey;
                 try
                 {
-                    decryptedSKey = (property_sKey == null) ? null : ValnovanUtil.UnProtectRegistryValue(property_sKey, (IValnovanSecretProtection)new ValnovanSecretProtection());
+                    decryptedSKey = (property_sKey == null) ? null : ValnovanUtil.UnProtectRegistryValue(property_sKey, new ValnovanSecretProtection());
                 }
                 catch (System.Security.Cryptography.CryptographicException)
                 {
@@ -476,7 +476,7 @@ namespace Valnovan
         /// </summary>
         public virtual object Clone()
         {
-            return (ClientBaseConfiguration)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
 
         /// <summary>

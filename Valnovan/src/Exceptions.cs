@@ -53,7 +53,7 @@ namespace Valnovan
             get
             {
                 string name = endpoint.Segments[endpoint.Segments.Length - 1];
-                name = name.Trim(new char[] { '/' });
+                name = name.Trim('/');
                 return name;
             }
         }
