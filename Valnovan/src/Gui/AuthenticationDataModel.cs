@@ -433,7 +433,7 @@ namespace Valnovan.Gui
 
                 if (selectedDevice != null)
                 {
-                    if ((object)selectedDevice != (object)guiAllTokensDevice)
+                    if (selectedDevice != guiAllTokensDevice)
                     {
                         transaction.targetDeviceId = selectedDevice.deviceID;
                     }

@@ -160,10 +160,10 @@ namespace Valnovan.Gui
             }
 
             // Create a client
-            Authentication.Client dc = new Authentication.Client();
+            Authentication.Client client = new Authentication.Client();
             lastException = ValnovanUtil.DoNothrow(() =>
             {
-                dc.Initialize(newConfiguration);
+                client.Initialize(newConfiguration);
             });
 
             // If we successfully initialized
@@ -172,7 +172,7 @@ namespace Valnovan.Gui
                 // Retrieve the valnovan username if it was not previously specified
                 if (usernameOrDN == null)
                 {
-                    usernameOrDN = dc.GetValnovanUsername(specifiedUsername, specifiedDomainname);
+                    usernameOrDN = client.GetValnovanUsername(specifiedUsername, specifiedDomainname);
                     ValnovanUtil.Logger.globalLogger.WriteLine("Valnovan username is {0} from {1}/{2} (Format {3}, domain name {4}, default to machine domain if unspecified {5})",
                         usernameOrDN, specifiedDomainname, specifiedUsername,
                         newConfiguration.valnovanUserNameFormat, newConfiguration.valnovanDomainNameType, newConfiguration.valnovanTranslateMissingDomainToComputerDomain);
@@ -210,14 +210,14 @@ namespace Valnovan.Gui
                 // The default GUI is the WPF wizard; GuiDisplayMode.Always chooses the compatible (WinForms) one.
                 if (newConfiguration.displayMode != GuiDisplayMode.Always)
                 {
-                    return ShowWpf(parentWindowHandle, newConfiguration, dc, usernameOrDN, newSourceIp, newPushInfo, newServiceTrustToken, issuer);
+                    return ShowWpf(parentWindowHandle, newConfiguration, client, usernameOrDN, newSourceIp, newPushInfo, newServiceTrustToken, issuer);
                 }
 
                 ValnovanUtil.Logger.globalLogger.WriteLine("Using compatible GUI", LogLevel.VERYVERBOSE);
 
                 // Create a new one-time-execution Forms instance
                 // The using block guarantees this object is disposed after execution and we get the informationa and return value from the window inside the block
-                using (AuthenticationWizardForms wizardWindow = new AuthenticationWizardForms(newConfiguration, dc, Authentication.UserIdentity.CreateUsername(usernameOrDN), newSourceIp, newPushInfo, newServiceTrustToken, issuer))
+                using (AuthenticationWizardForms wizardWindow = new AuthenticationWizardForms(newConfiguration, client, Authentication.UserIdentity.CreateUsername(usernameOrDN), newSourceIp, newPushInfo, newServiceTrustToken, issuer))
                 {
                     // Create a window wrapper if we have a valid parent
                     System.Windows.Forms.IWin32Window parentWindowWrapper = null;
@@ -291,12 +291,12 @@ namespace Valnovan.Gui
         /// A method of its own, so that the compatible GUI never makes the runtime load a WPF assembly.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static ShowResult ShowWpf(IntPtr parentWindowHandle, Configuration newConfiguration, Authentication.Client dc, string usernameOrDN, Authentication.ClientIpSource newSourceIp, Authentication.PushParameters newPushInfo, string newServiceTrustToken, string issuer)
+        private static ShowResult ShowWpf(IntPtr parentWindowHandle, Configuration newConfiguration, Authentication.Client client, string usernameOrDN, Authentication.ClientIpSource newSourceIp, Authentication.PushParameters newPushInfo, string newServiceTrustToken, string issuer)
         {
             ValnovanUtil.Logger.globalLogger.WriteLine("Using WPF GUI", LogLevel.VERYVERBOSE);
 
             // The using block disposes the window's data model after it has closed
-            using (AuthenticationWizardWpf wizardWindow = new AuthenticationWizardWpf(newConfiguration, dc, Authentication.UserIdentity.CreateUsername(usernameOrDN), newSourceIp, newPushInfo, newServiceTrustToken, issuer))
+            using (AuthenticationWizardWpf wizardWindow = new AuthenticationWizardWpf(newConfiguration, client, Authentication.UserIdentity.CreateUsername(usernameOrDN), newSourceIp, newPushInfo, newServiceTrustToken, issuer))
             {
                 if (parentWindowHandle != IntPtr.Zero)
                 {

@@ -26,9 +26,9 @@ namespace Valnovan.Gui
         // Constants
         // ms between final status update and closing the GUI when the authentication was cancelled
         // in Forms model, just goes to the background without closing.  This is per legacy design.
-        protected const int CloseDelay_Cancelled = 500;
+        protected const int CloseDelay_Cancelled = 50;
         // ms between final status update and closing the GUI, or going to the background
-        protected const int CloseDelay_Normal = 50;
+        protected const int CloseDelay_Normal = 500;
 
 
         // Constructors
@@ -632,12 +632,12 @@ namespace Valnovan.Gui
             if (wizardDataModel.transaction.cancelled == false)
             {
                 /* Wait to display the badge */
-                timer.Interval = CloseDelay_Cancelled;
+                timer.Interval = CloseDelay_Normal;
             }
             else
             {
                 /* Close the wizard quickly */
-                timer.Interval = CloseDelay_Normal;
+                timer.Interval = CloseDelay_Cancelled;
             }
 
             timer.Tick += delegate (object source, EventArgs args)

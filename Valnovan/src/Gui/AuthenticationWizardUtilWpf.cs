@@ -76,12 +76,12 @@ namespace Valnovan.Gui
             if (wizardDataModel.transaction.cancelled == false)
             {
                 /* Wait to display the badge */
-                timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Cancelled);
+                timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Normal);
             }
             else
             {
                 /* Close the wizard quickly */
-                timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Normal);
+                timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Cancelled);
             }
 
             timer.Tick += delegate (object source, EventArgs args)
