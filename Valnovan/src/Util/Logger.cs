@@ -324,7 +324,7 @@ public static partial class ValnovanUtil
         void OpenWriter()
         {
             Encoding encoding = this.configuration.encoding == CharacterEncoding.UTF8 ? new UTF8Encoding(true)
-                : this.configuration.encoding == CharacterEncoding.ASCII ? Encoding.ASCII : (Encoding)new UnicodeEncoding(false, true);
+                : this.configuration.encoding == CharacterEncoding.ASCII ? Encoding.ASCII : new UnicodeEncoding(false, true);
             FileStream stream = new FileStream(this.property_resolvedLogFilePathname, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
             try
             {

@@ -403,7 +403,7 @@ public static partial class ValnovanUtil
             public static bool DeserializeObjectNoThrow<T>(string keyPathname, out T result, T baseObject, SerializationErrorHandler handler) where T : class, new()
             {
                 var succeeded = true;
-                SerializationErrorHandler countingHandler = (exception, context) =>
+                SerializationErrorHandler failureNotingHandler = (exception, context) =>
                 {
                     succeeded = false;
                     if (handler != null)
@@ -415,11 +415,11 @@ public static partial class ValnovanUtil
                 result = MakeWritable(baseObject ?? new T());
                 try
                 {
-                    result = DeserializeObject<T>(keyPathname, result, countingHandler);
+                    result = DeserializeObject<T>(keyPathname, result, failureNotingHandler);
                 }
                 catch (Exception exception)
                 {
-                    countingHandler(exception, string.Format(CultureInfo.InvariantCulture, "Reading registry key \"{0}\"", keyPathname));
+                    failureNotingHandler(exception, string.Format(CultureInfo.InvariantCulture, "Reading registry key \"{0}\"", keyPathname));
                 }
 
                 return (succeeded);
@@ -566,16 +566,16 @@ public static partial class ValnovanUtil
             /// <returns>The bool.</returns>
             internal static bool ToBoolean(object raw)
             {
-                bool flag;
+                bool parsed;
                 long number;
 
                 if (raw is int || raw is long)
                 {
                     return (Convert.ToInt64(raw, CultureInfo.InvariantCulture) != 0);
                 }
-                else if (raw is string && bool.TryParse(((string)raw).Trim(), out flag))
+                else if (raw is string && bool.TryParse(((string)raw).Trim(), out parsed))
                 {
-                    return (flag);
+                    return (parsed);
                 }
                 else if (raw is string && long.TryParse(((string)raw).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
                 {

@@ -142,14 +142,14 @@ public static partial class ValnovanUtil
     /// </summary>
     public static class Net
     {
-        /// <summary>Whether the runtime knows TLS 1.1 (SecurityProtocolType 768).</summary>
-        public static readonly bool supportsTls11 = Enum.IsDefined(typeof(SecurityProtocolType), 768);
-        /// <summary>Whether the runtime knows TLS 1.2 (SecurityProtocolType 3072).</summary>
-        public static readonly bool supportsTls12 = Enum.IsDefined(typeof(SecurityProtocolType), 3072);
+        /// <summary>Whether the runtime knows TLS 1.1.</summary>
+        public static readonly bool supportsTls11 = Enum.IsDefined(typeof(SecurityProtocolType), SecurityProtocolType.Tls11);
+        /// <summary>Whether the runtime knows TLS 1.2.</summary>
+        public static readonly bool supportsTls12 = Enum.IsDefined(typeof(SecurityProtocolType), SecurityProtocolType.Tls12);
         /// <summary>The TLS 1.1 flag.</summary>
-        public static readonly SecurityProtocolType tls11Flag = (SecurityProtocolType)768;
+        public static readonly SecurityProtocolType tls11Flag = SecurityProtocolType.Tls11;
         /// <summary>The TLS 1.2 flag.</summary>
-        public static readonly SecurityProtocolType tls12Flag = (SecurityProtocolType)3072;
+        public static readonly SecurityProtocolType tls12Flag = SecurityProtocolType.Tls12;
 
         /// <summary>
         /// True when the request would go through a proxy server.
@@ -696,14 +696,14 @@ public static class ValnovanUtilWindowsExtensions
 
     /// <summary>
     /// The security protocol of the response's connection, for logging: the highest protocol enabled in
-    /// ServicePointManager.SecurityProtocol for HTTPS, SystemDefault (0) otherwise.
+    /// ServicePointManager.SecurityProtocol for HTTPS, SystemDefault otherwise.
     /// </summary>
     public static SecurityProtocolType GetConnectionProtocol(this HttpWebResponse response)
     {
         SecurityProtocolType enabled = ServicePointManager.SecurityProtocol;
         if (response.ResponseUri.Scheme != Uri.UriSchemeHttps)
         {
-            return (SecurityProtocolType)0;
+            return SecurityProtocolType.SystemDefault;
         }
         foreach (SecurityProtocolType protocol in new[] { ValnovanUtil.Net.tls12Flag, ValnovanUtil.Net.tls11Flag, SecurityProtocolType.Tls, SecurityProtocolType.Ssl3 })
         {
