@@ -42,8 +42,6 @@ namespace Valnovan.Gui
             //Just so the compiler doesn't have a cow about the extra parameters that end up not being used
             var newUsername = valnovanUsername;
 
-            var myUsername = ValnovanUtil.NotYetInitialized;
-
             ShowResult result = null;
 
             //Modifying this to use the thread Epic recommended thread from the AppendIdToUsername  
